@@ -1,0 +1,9 @@
+namespace Evvanex.Core;
+
+// How a connect flow ended.
+public enum ConnectFlowOutcome
+{
+    Connected,
+    Failed,
+    Cancelled,
+}

@@ -1,0 +1,8 @@
+namespace Evvanex.Core.Stealth;
+
+// A kind of signal recognized in sing-box's log output.
+public enum SingBoxLogSignalKind
+{
+    DefaultInterfaceChanged,
+    EndpointSocketClosed,
+}

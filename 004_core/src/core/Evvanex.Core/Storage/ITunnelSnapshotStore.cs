@@ -1,0 +1,6 @@
+namespace Evvanex.Core.Storage;
+
+public interface ITunnelSnapshotStore
+{
+    Task ClearTunnelSnapshotAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,9 @@
+namespace Evvanex.Core;
+
+// What to do about losing the tunnel.
+public enum TunnelLossAction
+{
+    None,
+    HoldBlock,
+    ReleaseBlock,
+}
