@@ -5,4 +5,6 @@ public enum SingBoxLogSignalKind
 {
     DefaultInterfaceChanged,
     EndpointSocketClosed,
+    // The first connection left through an outbound: the tunnel carries traffic.
+    FirstOutbound,
 }
