@@ -1,0 +1,307 @@
+// Stand-in for the host's base filtering engine: providers, sublayers and filters kept in memory for the life of
+// the process. Objects are persistent (nothing is tied to the handle that added them), additions copy what the
+// caller's pointers refer to, and deletions refuse objects still referenced, as the real engine does.
+using System.Runtime.InteropServices;
+using static Vanara.PInvoke.FwpUClnt;
+
+namespace Vanara.PInvoke.StandIn;
+
+public sealed record WfpRange(object Low, object High);
+
+/// <summary>One stored condition. Value is a byte, ushort, uint, ulong, byte[] or <see cref="WfpRange"/>.</summary>
+public sealed record WfpConditionEntry(Guid FieldKey, FWP_MATCH_TYPE MatchType, FWP_DATA_TYPE Type, object Value);
+
+public sealed record WfpFilterEntry(
+    ulong Id, Guid Key, string Name, Guid LayerKey, Guid SubLayerKey, FWP_ACTION_TYPE Action, ulong Weight,
+    IReadOnlyList<WfpConditionEntry> Conditions);
+
+public sealed record WfpSubLayerEntry(Guid Key, string Name, Guid? ProviderKey, ushort Weight);
+
+public static class InMemoryWfpEngine
+{
+    internal const uint FwpEConditionNotFound = 0x80320002;
+    internal const uint FwpEFilterNotFound = 0x80320003;
+    internal const uint FwpELayerNotFound = 0x80320004;
+    internal const uint FwpEProviderNotFound = 0x80320005;
+    internal const uint FwpESubLayerNotFound = 0x80320007;
+    internal const uint FwpEAlreadyExists = 0x80320009;
+    internal const uint FwpEInUse = 0x8032000A;
+    internal const uint FwpENullPointer = 0x8032001C;
+    internal const uint FwpENullDisplayName = 0x80320023;
+    internal const uint FwpEInvalidActionType = 0x80320024;
+    internal const uint FwpEInvalidWeight = 0x80320025;
+    internal const uint FwpEMatchTypeMismatch = 0x80320026;
+    internal const uint FwpETypeMismatch = 0x80320027;
+
+    private static readonly object Gate = new();
+    private static readonly Dictionary<Guid, string> Providers = new();
+    private static readonly Dictionary<Guid, WfpSubLayerEntry> SubLayers = new();
+    private static readonly List<WfpFilterEntry> Filters = new();
+    private static ulong _nextFilterId = 0x10000;
+
+    public static IReadOnlyList<Guid> ListProviders()
+    {
+        lock (Gate) return Providers.Keys.ToArray();
+    }
+
+    public static IReadOnlyList<WfpSubLayerEntry> ListSubLayers()
+    {
+        lock (Gate) return SubLayers.Values.ToArray();
+    }
+
+    public static IReadOnlyList<WfpFilterEntry> ListFilters()
+    {
+        lock (Gate) return Filters.ToArray();
+    }
+
+    [DllImport("fwpuclnt.dll", EntryPoint = "StandInEngineIsOpen")]
+    private static extern int NativeIsOpen(nint engineHandle);
+
+    private static bool IsOpen(HFWPENG engine) => !engine.IsNull && NativeIsOpen(engine.DangerousGetHandle()) != 0;
+
+    internal static Win32Error AddProvider(HFWPENG engine, in FWPM_PROVIDER0 provider)
+    {
+        if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
+        if (provider.displayData.name is null) return FwpENullDisplayName;
+        lock (Gate)
+            return Providers.TryAdd(provider.providerKey, provider.displayData.name) ? Win32Error.ERROR_SUCCESS : FwpEAlreadyExists;
+    }
+
+    internal static Win32Error DeleteProvider(HFWPENG engine, Guid key)
+    {
+        if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
+        lock (Gate)
+        {
+            if (!Providers.ContainsKey(key)) return FwpEProviderNotFound;
+            if (SubLayers.Values.Any(s => s.ProviderKey == key)) return FwpEInUse;
+            Providers.Remove(key);
+            return Win32Error.ERROR_SUCCESS;
+        }
+    }
+
+    internal static Win32Error AddSubLayer(HFWPENG engine, in FWPM_SUBLAYER0 subLayer)
+    {
+        if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
+        if (subLayer.displayData.name is null) return FwpENullDisplayName;
+        Guid? provider = subLayer.providerKey.IsNull ? null : subLayer.providerKey.Value;
+        lock (Gate)
+        {
+            if (provider is Guid p && !Providers.ContainsKey(p)) return FwpEProviderNotFound;
+            if (SubLayers.ContainsKey(subLayer.subLayerKey)) return FwpEAlreadyExists;
+            SubLayers[subLayer.subLayerKey] = new WfpSubLayerEntry(subLayer.subLayerKey, subLayer.displayData.name, provider, subLayer.weight);
+            return Win32Error.ERROR_SUCCESS;
+        }
+    }
+
+    internal static Win32Error DeleteSubLayer(HFWPENG engine, Guid key)
+    {
+        if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
+        lock (Gate)
+        {
+            if (!SubLayers.ContainsKey(key)) return FwpESubLayerNotFound;
+            if (Filters.Any(f => f.SubLayerKey == key)) return FwpEInUse;
+            SubLayers.Remove(key);
+            return Win32Error.ERROR_SUCCESS;
+        }
+    }
+
+    internal static Win32Error AddFilter(HFWPENG engine, in FWPM_FILTER0 filter, out ulong id)
+    {
+        id = 0;
+        if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
+        if (filter.displayData.name is null) return FwpENullDisplayName;
+        bool? v6Layer = LayerIsV6(filter.layerKey);
+        if (v6Layer is null) return FwpELayerNotFound;
+        if (filter.action.type is not (FWP_ACTION_TYPE.FWP_ACTION_BLOCK or FWP_ACTION_TYPE.FWP_ACTION_PERMIT)) return FwpEInvalidActionType;
+
+        ulong weight;
+        switch (filter.weight.type)
+        {
+            case FWP_DATA_TYPE.FWP_UINT64: weight = filter.weight.uint64; break;
+            case FWP_DATA_TYPE.FWP_UINT8 when filter.weight.uint8 <= 15: weight = (ulong)filter.weight.uint8 << 60; break;
+            case FWP_DATA_TYPE.FWP_EMPTY: weight = 0; break;
+            default: return FwpEInvalidWeight;
+        }
+
+        var conditions = new List<WfpConditionEntry>();
+        if (filter.numFilterConditions > 0 && filter.filterCondition == 0) return FwpENullPointer;
+        for (int i = 0; i < filter.numFilterConditions; i++)
+        {
+            var c = Marshal.PtrToStructure<FWPM_FILTER_CONDITION0>(filter.filterCondition + i * Marshal.SizeOf<FWPM_FILTER_CONDITION0>());
+            uint err = ReadCondition(c, v6Layer.Value, out WfpConditionEntry? entry);
+            if (err != 0) return err;
+            conditions.Add(entry!);
+        }
+
+        lock (Gate)
+        {
+            if (!SubLayers.ContainsKey(filter.subLayerKey)) return FwpESubLayerNotFound;
+            Guid key = filter.filterKey == Guid.Empty ? Guid.NewGuid() : filter.filterKey;
+            if (Filters.Any(f => f.Key == key)) return FwpEAlreadyExists;
+            id = _nextFilterId++;
+            Filters.Add(new WfpFilterEntry(id, key, filter.displayData.name, filter.layerKey, filter.subLayerKey, filter.action.type, weight, conditions));
+            return Win32Error.ERROR_SUCCESS;
+        }
+    }
+
+    internal static Win32Error DeleteFilter(HFWPENG engine, Func<WfpFilterEntry, bool> match)
+    {
+        if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
+        lock (Gate)
+            return Filters.RemoveAll(f => match(f)) > 0 ? Win32Error.ERROR_SUCCESS : FwpEFilterNotFound;
+    }
+
+    /// <summary>Hands out FWPM_FILTER0 copies whose condition arrays (and their pointed-to values) the result owns.</summary>
+    internal static Win32Error EnumFilters(HFWPENG engine, out SafeFwpmArray<FWPM_FILTER0> result)
+    {
+        result = new SafeFwpmArray<FWPM_FILTER0>(Array.Empty<FWPM_FILTER0>(), new List<nint>());
+        if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
+        WfpFilterEntry[] snapshot;
+        lock (Gate) snapshot = Filters.ToArray();
+
+        var allocations = new List<nint>();
+        var items = new FWPM_FILTER0[snapshot.Length];
+        int condSize = Marshal.SizeOf<FWPM_FILTER_CONDITION0>();
+        for (int i = 0; i < snapshot.Length; i++)
+        {
+            WfpFilterEntry f = snapshot[i];
+            nint conds = 0;
+            if (f.Conditions.Count > 0)
+            {
+                conds = Marshal.AllocCoTaskMem(condSize * f.Conditions.Count);
+                allocations.Add(conds);
+                for (int j = 0; j < f.Conditions.Count; j++)
+                    Marshal.StructureToPtr(WriteCondition(f.Conditions[j], allocations), conds + j * condSize, false);
+            }
+
+            items[i] = new FWPM_FILTER0
+            {
+                filterKey = f.Key,
+                displayData = new FWPM_DISPLAY_DATA0 { name = f.Name },
+                layerKey = f.LayerKey,
+                subLayerKey = f.SubLayerKey,
+                weight = new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_UINT64, uint64 = f.Weight },
+                numFilterConditions = (uint)f.Conditions.Count,
+                filterCondition = conds,
+                action = new FWPM_ACTION0 { type = f.Action },
+                filterId = f.Id,
+            };
+        }
+
+        result = new SafeFwpmArray<FWPM_FILTER0>(items, allocations);
+        return Win32Error.ERROR_SUCCESS;
+    }
+
+    private static bool? LayerIsV6(Guid layer)
+    {
+        if (layer == FWPM_LAYER_ALE_AUTH_CONNECT_V4 || layer == FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V4) return false;
+        if (layer == FWPM_LAYER_ALE_AUTH_CONNECT_V6 || layer == FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V6) return true;
+        return null;
+    }
+
+    /// <summary>Checks a condition against its field's data type and the layer's address family, and copies its value.</summary>
+    private static uint ReadCondition(in FWPM_FILTER_CONDITION0 c, bool v6Layer, out WfpConditionEntry? entry)
+    {
+        entry = null;
+        FWP_CONDITION_VALUE0 v = c.conditionValue;
+        FWP_DATA_TYPE addressType = v6Layer ? FWP_DATA_TYPE.FWP_BYTE_ARRAY16_TYPE : FWP_DATA_TYPE.FWP_UINT32;
+        FWP_DATA_TYPE[] allowed;
+        if (c.fieldKey == FWPM_CONDITION_IP_PROTOCOL) allowed = new[] { FWP_DATA_TYPE.FWP_UINT8 };
+        else if (c.fieldKey == FWPM_CONDITION_IP_LOCAL_PORT || c.fieldKey == FWPM_CONDITION_IP_REMOTE_PORT) allowed = new[] { FWP_DATA_TYPE.FWP_UINT16, FWP_DATA_TYPE.FWP_RANGE_TYPE };
+        else if (c.fieldKey == FWPM_CONDITION_IP_LOCAL_ADDRESS || c.fieldKey == FWPM_CONDITION_IP_REMOTE_ADDRESS) allowed = new[] { addressType, FWP_DATA_TYPE.FWP_RANGE_TYPE };
+        else if (c.fieldKey == FWPM_CONDITION_IP_LOCAL_INTERFACE) allowed = new[] { FWP_DATA_TYPE.FWP_UINT64 };
+        else if (c.fieldKey == FWPM_CONDITION_FLAGS) allowed = new[] { FWP_DATA_TYPE.FWP_UINT32 };
+        else if (c.fieldKey == FWPM_CONDITION_ALE_APP_ID) allowed = new[] { FWP_DATA_TYPE.FWP_BYTE_BLOB_TYPE };
+        else return FwpEConditionNotFound;
+
+        if (!allowed.Contains(v.type)) return FwpETypeMismatch;
+        bool flagsField = c.fieldKey == FWPM_CONDITION_FLAGS;
+        bool matchOk = c.matchType switch
+        {
+            FWP_MATCH_TYPE.FWP_MATCH_RANGE => v.type == FWP_DATA_TYPE.FWP_RANGE_TYPE,
+            FWP_MATCH_TYPE.FWP_MATCH_FLAGS_ALL_SET => flagsField,
+            FWP_MATCH_TYPE.FWP_MATCH_EQUAL => v.type != FWP_DATA_TYPE.FWP_RANGE_TYPE && !flagsField,
+            _ => false,
+        };
+        if (!matchOk) return FwpEMatchTypeMismatch;
+
+        object value;
+        switch (v.type)
+        {
+            case FWP_DATA_TYPE.FWP_UINT8: value = v.uint8; break;
+            case FWP_DATA_TYPE.FWP_UINT16: value = v.uint16; break;
+            case FWP_DATA_TYPE.FWP_UINT32: value = v.uint32; break;
+            case FWP_DATA_TYPE.FWP_UINT64:
+                if (v.uint64 == 0) return FwpENullPointer;
+                value = (ulong)Marshal.ReadInt64(v.uint64);
+                break;
+            case FWP_DATA_TYPE.FWP_BYTE_ARRAY16_TYPE: value = v.byteArray16.byteArray16; break;
+            case FWP_DATA_TYPE.FWP_BYTE_BLOB_TYPE:
+                if (v.byteBlob.size == 0 || v.byteBlob.data == 0) return FwpENullPointer;
+                var blob = new byte[v.byteBlob.size];
+                Marshal.Copy(v.byteBlob.data, blob, 0, blob.Length);
+                value = blob;
+                break;
+            case FWP_DATA_TYPE.FWP_RANGE_TYPE:
+                if (v.rangeValue == 0) return FwpENullPointer;
+                var range = Marshal.PtrToStructure<FWP_RANGE0>(v.rangeValue);
+                FWP_DATA_TYPE boundType = c.fieldKey == FWPM_CONDITION_IP_LOCAL_PORT || c.fieldKey == FWPM_CONDITION_IP_REMOTE_PORT
+                    ? FWP_DATA_TYPE.FWP_UINT16
+                    : addressType;
+                if (range.valueLow.type != boundType || range.valueHigh.type != boundType) return FwpETypeMismatch;
+                value = new WfpRange(ReadValue(range.valueLow), ReadValue(range.valueHigh));
+                break;
+            default: return FwpETypeMismatch;
+        }
+
+        entry = new WfpConditionEntry(c.fieldKey, c.matchType, v.type, value);
+        return 0;
+    }
+
+    private static object ReadValue(in FWP_VALUE0 v) => v.type switch
+    {
+        FWP_DATA_TYPE.FWP_UINT16 => v.uint16,
+        FWP_DATA_TYPE.FWP_UINT32 => v.uint32,
+        _ => v.byteArray16.byteArray16,
+    };
+
+    private static FWPM_FILTER_CONDITION0 WriteCondition(WfpConditionEntry c, List<nint> allocations)
+    {
+        var cv = new FWP_CONDITION_VALUE0 { type = c.Type };
+        switch (c.Value)
+        {
+            case byte b: cv.uint8 = b; break;
+            case ushort s: cv.uint16 = s; break;
+            case uint u: cv.uint32 = u; break;
+            case ulong l:
+                cv.uint64 = Marshal.AllocCoTaskMem(8);
+                allocations.Add(cv.uint64);
+                Marshal.WriteInt64(cv.uint64, unchecked((long)l));
+                break;
+            case byte[] bytes when c.Type == FWP_DATA_TYPE.FWP_BYTE_ARRAY16_TYPE:
+                cv.byteArray16 = new FWP_BYTE_ARRAY16 { byteArray16 = bytes };
+                break;
+            case byte[] bytes:
+                cv.byteBlob.size = (uint)bytes.Length;
+                cv.byteBlob.data = Marshal.AllocCoTaskMem(bytes.Length);
+                allocations.Add(cv.byteBlob.data);
+                Marshal.Copy(bytes, 0, cv.byteBlob.data, bytes.Length);
+                break;
+            case WfpRange r:
+                cv.rangeValue = Marshal.AllocCoTaskMem(Marshal.SizeOf<FWP_RANGE0>());
+                allocations.Add(cv.rangeValue);
+                Marshal.StructureToPtr(new FWP_RANGE0 { valueLow = WriteValue(r.Low), valueHigh = WriteValue(r.High) }, cv.rangeValue, false);
+                break;
+        }
+
+        return new FWPM_FILTER_CONDITION0 { fieldKey = c.FieldKey, matchType = c.MatchType, conditionValue = cv };
+    }
+
+    private static FWP_VALUE0 WriteValue(object v) => v switch
+    {
+        ushort s => new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_UINT16, uint16 = s },
+        uint u => new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_UINT32, uint32 = u },
+        byte[] b => new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_BYTE_ARRAY16_TYPE, byteArray16 = new FWP_BYTE_ARRAY16 { byteArray16 = b } },
+        _ => throw new ArgumentException("Unsupported range bound.", nameof(v)),
+    };
+}
