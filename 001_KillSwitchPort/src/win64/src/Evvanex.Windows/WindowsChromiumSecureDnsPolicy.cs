@@ -28,7 +28,8 @@ public sealed class WindowsChromiumSecureDnsPolicy
         foreach (string path in PolicyKeys)
         {
             if (_previous.ContainsKey(path)) continue;
-            using RegistryKey key = Registry.LocalMachine.CreateSubKey(path, writable: true);
+            using RegistryKey hklm = OpenMachineHive();
+            using RegistryKey key = hklm.CreateSubKey(path, writable: true);
             object? before = key.GetValue(ValueName);
             key.SetValue(ValueName, "off", RegistryValueKind.String);
             _previous[path] = before;
@@ -46,7 +47,8 @@ public sealed class WindowsChromiumSecureDnsPolicy
         {
             try
             {
-                using RegistryKey? key = Registry.LocalMachine.OpenSubKey(path, writable: true);
+                using RegistryKey hklm = OpenMachineHive();
+                using RegistryKey? key = hklm.OpenSubKey(path, writable: true);
                 if (key is not null)
                 {
                     if (before is null)
@@ -66,4 +68,7 @@ public sealed class WindowsChromiumSecureDnsPolicy
 
         log?.Invoke($"[DNS] Chromium Secure DNS policy restored for {restored} browser(s).");
     }
+
+    // The 64-bit view: policies are read there whatever the bitness of this process.
+    private static RegistryKey OpenMachineHive() => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 }

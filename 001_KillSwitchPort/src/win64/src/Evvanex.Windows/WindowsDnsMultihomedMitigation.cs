@@ -19,7 +19,8 @@ public sealed class WindowsDnsMultihomedMitigation
     public void Apply(Action<string>? log)
     {
         if (_applied) return;
-        using RegistryKey key = Registry.LocalMachine.CreateSubKey(PolicyKey, writable: true);
+        using RegistryKey hklm = OpenMachineHive();
+        using RegistryKey key = hklm.CreateSubKey(PolicyKey, writable: true);
         _previous = key.GetValue(ValueName);
         key.SetValue(ValueName, 1, RegistryValueKind.DWord);
         _applied = true;
@@ -32,7 +33,8 @@ public sealed class WindowsDnsMultihomedMitigation
         if (!_applied) return;
         try
         {
-            using RegistryKey? key = Registry.LocalMachine.OpenSubKey(PolicyKey, writable: true);
+            using RegistryKey hklm = OpenMachineHive();
+            using RegistryKey? key = hklm.OpenSubKey(PolicyKey, writable: true);
             if (key is not null)
             {
                 if (_previous is null)
@@ -49,4 +51,7 @@ public sealed class WindowsDnsMultihomedMitigation
             log?.Invoke($"[DNS] SMHNR policy restore failed: {ex.Message}");
         }
     }
+
+    // The 64-bit view: policies are read there whatever the bitness of this process.
+    private static RegistryKey OpenMachineHive() => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 }

@@ -90,7 +90,7 @@ public static class WindowsInterfaceDnsSettings
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {
             // SetInterfaceDnsSettings exists from Windows 10 2004 on.
-            log?.Invoke($"[DNS] SetInterfaceDnsSettings ({family}) unavailable: {ex.Message}");
+            log?.Invoke($"[DNS] SetInterfaceDnsSettings ({family}) unavailable: {ex.Message.Split('\n')[0].TrimEnd()}");
         }
 
         return false;
