@@ -139,14 +139,15 @@ public sealed class RasIkev2Tunnel : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(phonebook)!);
         lock (_gate) _phonebook = phonebook;
 
-        if (RasPhonebook.MayContain(phonebook, EntryName)
-            && RasPhonebook.TrySetServerAddress(phonebook, EntryName, p.ServerAddress, out string failure))
+        string failure = "no entry yet";
+        bool present = RasPhonebook.MayContain(phonebook, EntryName);
+        if (present && RasPhonebook.TrySetServerAddress(phonebook, EntryName, p.ServerAddress, out failure))
         {
             Diag($"[IKE] Phonebook entry repaired for {p.ServerAddress}.");
         }
         else
         {
-            if (RasPhonebook.MayContain(phonebook, EntryName))
+            if (present)
             {
                 Diag($"[IKE] Phonebook entry not repairable ({failure}); recreating it.");
                 RasDeleteEntry(phonebook, EntryName);
@@ -312,7 +313,7 @@ public sealed class RasIkev2Tunnel : IDisposable
         if (hConn != IntPtr.Zero)
             HangUp(hConn);
 
-        foreach (var route in routes.Reverse())
+        foreach (var route in Enumerable.Reverse(routes))
         {
             var row = route;
             DeleteIpForwardEntry2(ref row);
