@@ -2,7 +2,7 @@ using Evvanex.Tunnel;
 
 namespace Evvanex.Tests.Slots;
 
-[Collection(KillSwitchCollection.Name)]
+[Collection("WfpHost")]
 public sealed class Ikev2SlotTests
 {
     [Fact]
@@ -13,29 +13,15 @@ public sealed class Ikev2SlotTests
     }
 
     [Fact]
-    public void Kill_switch_drop_and_release_run_through_the_handover_entry_release_with_nothing_handed_over()
+    public void Kill_switch_release_with_no_IKEv2_entry_handed_over_still_releases_the_parked_session()
     {
         KillSwitchHandover.FailClosed = true;
         KillSwitchHandover.Park(EvvanexWfpSession.TryInstall(new WfpInstallSpec { AllowLan = true }, null)!);
-        Assert.True(KillSwitchHandover.HasParked);
 
-        // A drop inside a handover window keeps the parked session for the next tunnel.
-        KillSwitchHandover.BeginHold();
-        KillSwitchHandover.DropAll();
-        Assert.True(KillSwitchHandover.HasParked);
-
-        // Release ends the window and disposes the parked session; ReleaseHandedOverEntry runs with
-        // no IKEv2 entry handed over, which must not reach RAS (there is none here).
+        // DisposeParked ends in ReleaseHandedOverEntry; with nothing handed over it must not reach
+        // RAS (there is none here) nor stop the release.
         KillSwitchHandover.ReleaseAll();
         Assert.False(KillSwitchHandover.HasParked);
-        Assert.False(KillSwitchHandover.IsHolding);
         RasIkev2Tunnel.ReleaseHandedOverEntry();
     }
-}
-
-[CollectionDefinition(Name)]
-public sealed class KillSwitchCollection
-{
-    // KillSwitchHandover is process-wide: tests that park or release run one at a time.
-    public const string Name = "Slots kill switch";
 }

@@ -2,13 +2,14 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using Evvanex.Core;
 using Evvanex.Core.Stealth;
 using Evvanex.Tunnel;
 using Evvanex.Windows;
 
 namespace Evvanex.Tests.Slots;
 
-[Collection(KillSwitchCollection.Name)]
+[Collection("WfpHost")]
 public sealed class SingBoxSlotTests
 {
     private const string WgQuick = """

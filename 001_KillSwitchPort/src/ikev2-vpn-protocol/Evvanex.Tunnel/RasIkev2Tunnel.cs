@@ -191,8 +191,8 @@ public sealed class RasIkev2Tunnel : IDisposable
             .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
             .SelectMany(a => new[]
             {
-                new WfpEndpointPermit { Ip = a, IpProtocol = IpProtoUdp, RemotePort = 500 },
-                new WfpEndpointPermit { Ip = a, IpProtocol = IpProtoUdp, RemotePort = 4500 },
+                new WfpEndpointPermit(a, IpProtoUdp, 500),
+                new WfpEndpointPermit(a, IpProtoUdp, 4500),
             })
             .ToArray(),
     };
