@@ -81,6 +81,10 @@ internal sealed class ProbeInbound
             else if (first > 0 && _type != "socks")
                 await HttpAsync(stream, (byte)first, id, sw);
         }
+        catch (EndOfStreamException)
+        {
+            // The client hung up before (or instead of) a request, as the tunnel's start check does.
+        }
         catch (Exception ex) when (ex is IOException or SocketException or InvalidDataException)
         {
             _log.Error($"{Prefix(id, sw)} inbound/{_type}[{_tag}]: {ex.Message}");
