@@ -21,7 +21,7 @@ internal static class AppServices
 
     public static EvvanexHttpApi Api { get; } = new(Http, DefaultApiOrigin);
 
-    public static EvvanexRepository Repository { get; } = new(SessionStore, Api);
+    public static EvvanexRepository Repository { get; } = new(SessionStore, Api, new PreferencesTunnelSnapshotStore(PrefsStore));
 }
 
 public partial class App : Application
