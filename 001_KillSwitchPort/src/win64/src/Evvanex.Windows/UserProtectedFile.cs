@@ -1,13 +1,8 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-
-// The tests keep the stores' files in a temp folder and, since DPAPI exists only on Windows, seal
-// them through the internal constructor.
-[assembly: InternalsVisibleTo("Evvanex.Tests")]
 
 namespace Evvanex.Windows;
 
