@@ -247,7 +247,7 @@ public sealed class TunnelController : IDisposable
         var probePassword = StealthConfigBuilder.NewProbePassword();
         var config = StealthConfigBuilder.Build(p.Transport, p.Lease, ip.ToString(),
             probePassword, split: p.Split);
-        var isUdp = p.Transport == StealthTransport.Hysteria2Udp;
+        var isUdp = p.Transport == StealthTransport.Hysteria2;
         var port = isUdp ? p.Lease.Hysteria2Port : p.Lease.RealityPort;
         await StartSingBoxAsync(p.Handle, "stealth", config, ip, port, isUdp,
             p.AllowLan, probePassword, byService, new(TunnelSlot.SingBox, p), ct)
