@@ -17,14 +17,17 @@ public static class StandInBackend
         ReadCommentHandling = JsonCommentHandling.Skip,
     };
 
-    /// <summary>Builds the server; the caller starts it. Binds 127.0.0.1:5080 unless --urls says otherwise.</summary>
+    /// <summary>Builds the server; the caller starts it. Binds 127.0.0.1:5080 (and the update host's
+    /// https on 127.0.0.1:5443) unless --urls says otherwise.</summary>
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
         {
-            builder.WebHost.UseUrls("http://127.0.0.1:5080");
+            builder.WebHost.UseUrls("http://127.0.0.1:5080", "https://127.0.0.1:5443");
         }
+
+        UpdateHost.UseSelfSignedCertificate(builder);
 
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(o =>
@@ -43,6 +46,7 @@ public static class StandInBackend
 
         var app = builder.Build();
         MapVpnApi(app.MapGroup("/api/vpn"), state);
+        UpdateHost.Map(app);
         return app;
     }
 
