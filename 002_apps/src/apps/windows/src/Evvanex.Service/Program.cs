@@ -20,6 +20,7 @@ try
 {
     // Filters a crashed earlier run left behind go first: the sweep must run while this process
     // holds no WFP session, i.e. before anything can start a tunnel.
+    Log.Information("Sweeping kill-switch filters left by an earlier run");
     EvvanexWfpStartupSweep.SweepOrphanedFilters(line => Log.Information("{Line}", line));
 
     var builder = Host.CreateApplicationBuilder(args);
