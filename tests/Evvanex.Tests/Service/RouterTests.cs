@@ -1,5 +1,6 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Evvanex.Ipc;
-using Evvanex.Tunnel;
 
 namespace Evvanex.Tests.Service;
 
@@ -80,10 +81,15 @@ public sealed class RouterTests
     {
         await using var svc = await (await ServiceHarness.StartAsync()).HelloAsync();
 
-        var error = await svc.ErrorAsync("ike.start", new Ikev2StartDto(7, "ike.vpn.example", ["127.0.0.1"],
-            "alice", "alice-pass", null, [], "", false));
+        using var key = ECDsa.Create();
+        using var cert = new CertificateRequest("CN=ike.vpn.example", key, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
 
-        Assert.NotEqual(IpcErrorCodes.UnknownMethod, error.Code);
+        // A request that passes every check, so the refusal comes from RAS itself.
+        var error = await svc.ErrorAsync("ike.start", new Ikev2StartDto(7, "ike.vpn.example", ["127.0.0.1"],
+            "alice", "alice-pass", cert.ExportCertificatePem(), [], "", false));
+
+        Assert.Equal(IpcErrorCodes.Failed, error.Code);
         Assert.False((await svc.CallAsync<ServiceStatus>("status")).Ike.Up);
     }
 
