@@ -24,6 +24,12 @@ internal static class UpdateHost
     /// </summary>
     public static void UseSelfSignedCertificate(WebApplicationBuilder builder)
     {
+        var urls = builder.Configuration["urls"];
+        if (urls is not null && !urls.Contains("https://", StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
+
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
