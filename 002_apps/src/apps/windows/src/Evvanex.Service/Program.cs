@@ -1,6 +1,7 @@
 using Evvanex.Ipc;
 using Evvanex.Service;
 using Evvanex.Tunnel;
+using Evvanex.Windows;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
