@@ -37,7 +37,7 @@ public sealed class UpdateTests
             await app.StartAsync();
 
             // Trust exactly the stand-in's own certificate, as SSL_CERT_FILE does for a run.
-            var root = X509Certificate2.CreateFromPemFile(Path.Combine(dir, "host.crt"));
+            var root = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(dir, "host.crt")));
             var handler = new SocketsHttpHandler
             {
                 SslOptions = new SslClientAuthenticationOptions

@@ -30,7 +30,7 @@ public sealed class ClientHub : IDisposable
         this._tunnels = tunnels;
         this._router = router;
         this._keeper = keeper;
-        tunnels.StateChanged += () => this.Broadcast(IpcEvents.Status, this._router.BuildStatus());
+        tunnels.StateChanged += this.OnStateChanged;
         tunnels.SingBoxSignal += signal => this.Broadcast(IpcEvents.SingBoxSignal, signal);
         updates.StateChanged += state => this.Broadcast(IpcEvents.Update, state);
         updates.ShuttingDownForUpdate += () => this.Broadcast(IpcEvents.ShuttingDownForUpdate, null);
@@ -65,43 +65,64 @@ public sealed class ClientHub : IDisposable
         }
     }
 
+    // Every state change is also a look at the slots, so a tunnel that dies right after its start
+    // is not missed between two ticks.
+    private void OnStateChanged()
+    {
+        this.Broadcast(IpcEvents.Status, this._router.BuildStatus());
+        foreach (var (slot, protocol) in this.FindLost())
+            _ = this.ReportLostAsync(slot, protocol);
+    }
+
     private async Task WatchAsync()
     {
-        // A restart by the session keeper can outlast one tick; never run two checks at once.
+        // A restart by the session keeper can outlast one tick; never run two ticks at once.
         if (Interlocked.Exchange(ref this._watching, 1) == 1) return;
         try
         {
-            var (wg, ike, sb) = this._tunnels.Snapshot();
+            foreach (var (slot, protocol) in this.FindLost())
+                await this.ReportLostAsync(slot, protocol).ConfigureAwait(false);
+        }
+        finally
+        {
+            Volatile.Write(ref this._watching, 0);
+        }
+    }
+
+    /// <summary>Slots seen up under a handle that is still theirs but no longer up; each is found once.</summary>
+    private List<(TunnelSlot Slot, string Protocol)> FindLost()
+    {
+        var lost = new List<(TunnelSlot, string)>();
+        var (wg, ike, sb) = this._tunnels.Snapshot();
+        lock (this._gate)
+        {
             foreach (var (slot, status, protocol) in new[]
                      {
                          (TunnelSlot.WireGuard, wg, "wg"), (TunnelSlot.Ikev2, ike, "ike"), (TunnelSlot.SingBox, sb, "sb"),
                      })
             {
-                long wasUp;
-                lock (this._gate)
-                {
-                    if (status.Up)
-                    {
-                        this._upHandles[slot] = status.Handle;
-                        continue;
-                    }
-                    if (!this._upHandles.Remove(slot, out wasUp) || wasUp != status.Handle) continue;
-                }
-
-                Log.Warning("The {Slot} tunnel went down without a stop", slot);
-                var reconnected = await this._keeper.OnTunnelLostAsync(slot, this._lifetime.Token).ConfigureAwait(false);
-                this.Broadcast(IpcEvents.TunnelLost,
-                    new TunnelLostEvent(protocol, TunnelController.KillSwitch.FailClosed, reconnected));
-                this.Broadcast(IpcEvents.Status, this._router.BuildStatus());
+                if (status.Up)
+                    this._upHandles[slot] = status.Handle;
+                else if (this._upHandles.Remove(slot, out var wasUp) && wasUp == status.Handle)
+                    lost.Add((slot, protocol));
             }
+        }
+        return lost;
+    }
+
+    private async Task ReportLostAsync(TunnelSlot slot, string protocol)
+    {
+        try
+        {
+            Log.Warning("The {Slot} tunnel went down without a stop", slot);
+            var reconnected = await this._keeper.OnTunnelLostAsync(slot, this._lifetime.Token).ConfigureAwait(false);
+            this.Broadcast(IpcEvents.TunnelLost,
+                new TunnelLostEvent(protocol, TunnelController.KillSwitch.FailClosed, reconnected));
+            this.Broadcast(IpcEvents.Status, this._router.BuildStatus());
         }
         catch (Exception ex)
         {
-            Log.Warning(ex, "Tunnel watch failed");
-        }
-        finally
-        {
-            Volatile.Write(ref this._watching, 0);
+            Log.Warning(ex, "Reporting the lost {Slot} tunnel failed", slot);
         }
     }
 
