@@ -27,7 +27,7 @@ public sealed class SlotTests
         Endpoint = 127.0.0.1:51820
         """, false);
 
-    private static StealthStartParams Stealth(long handle) => new(handle, StealthTransport.Reality,
+    private static StealthStartParams Stealth(long handle, StealthTransport transport = StealthTransport.Reality) => new(handle, transport,
         new StealthLeaseParams("vpn.test", Guid.NewGuid().ToString(), "hy2-pass", 443,
             Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_'),
             "ab12", "sni.test", 8443, "hy2.test"),
@@ -97,6 +97,29 @@ public sealed class SlotTests
         {
             KillSwitchHandover.ReleaseAll();
         }
+    }
+
+    // The two UDP legs of the sing-box slot: Hysteria2 Stealth and WireGuard over sing-box with its MTU choice.
+    [Theory]
+    [InlineData("sb.startStealth", "stealth", 8443)]
+    [InlineData("sb.startWireGuard", "wireguard", 51820)]
+    public async Task Udp_sing_box_starts_report_mode_probe_password_and_signals(string method, string mode, int port)
+    {
+        await using var svc = await (await ServiceHarness.StartAsync()).HelloAsync();
+        object p = mode == "stealth"
+            ? Stealth(41, StealthTransport.Hysteria2)
+            : new WgSingBoxStartParams(41, Wg(41).WgQuick, "127.0.0.1", new SplitTunnelSpec(false, true, []), false);
+
+        var started = await svc.CallAsync<SingBoxStartResult>(method, p);
+
+        Assert.Equal((true, port, mode == "wireguard"), (started.IsUdp, started.Port, started.EndpointMtu is > 0));
+        var sb = (await svc.CallAsync<ServiceStatus>("status")).Sb;
+        Assert.Equal((true, mode, started.ProbePassword), (sb.Up, sb.Mode, sb.ProbePassword));
+        var signal = IpcLineChannel.FromElement<SingBoxSignalEvent>(svc.NextEvent(IpcEvents.SingBoxSignal))!;
+        Assert.Equal((41L, SingBoxLogSignalKind.DefaultInterfaceChanged), (signal.Handle, signal.Kind));
+
+        await svc.CallAsync<Empty>("sb.stop", new SlotStopParams(41, false));
+        Assert.False((await svc.CallAsync<ServiceStatus>("status")).Sb.Up);
     }
 
     [Theory]
