@@ -15,8 +15,6 @@ public sealed record WfpFilterEntry(
     ulong Id, Guid Key, string Name, Guid LayerKey, Guid SubLayerKey, FWP_ACTION_TYPE Action, ulong Weight,
     IReadOnlyList<WfpConditionEntry> Conditions);
 
-public sealed record WfpSubLayerEntry(Guid Key, string Name, Guid? ProviderKey, ushort Weight);
-
 public static class InMemoryWfpEngine
 {
     internal const uint FwpEConditionNotFound = 0x80320002;
@@ -35,19 +33,10 @@ public static class InMemoryWfpEngine
 
     private static readonly object Gate = new();
     private static readonly Dictionary<Guid, string> Providers = new();
-    private static readonly Dictionary<Guid, WfpSubLayerEntry> SubLayers = new();
+    // Sublayer key to the provider it names, if any.
+    private static readonly Dictionary<Guid, Guid?> SubLayers = new();
     private static readonly List<WfpFilterEntry> Filters = new();
     private static ulong _nextFilterId = 0x10000;
-
-    public static IReadOnlyList<Guid> ListProviders()
-    {
-        lock (Gate) return Providers.Keys.ToArray();
-    }
-
-    public static IReadOnlyList<WfpSubLayerEntry> ListSubLayers()
-    {
-        lock (Gate) return SubLayers.Values.ToArray();
-    }
 
     public static IReadOnlyList<WfpFilterEntry> ListFilters()
     {
@@ -73,7 +62,7 @@ public static class InMemoryWfpEngine
         lock (Gate)
         {
             if (!Providers.ContainsKey(key)) return FwpEProviderNotFound;
-            if (SubLayers.Values.Any(s => s.ProviderKey == key)) return FwpEInUse;
+            if (SubLayers.Values.Any(p => p == key)) return FwpEInUse;
             Providers.Remove(key);
             return Win32Error.ERROR_SUCCESS;
         }
@@ -88,7 +77,7 @@ public static class InMemoryWfpEngine
         {
             if (provider is Guid p && !Providers.ContainsKey(p)) return FwpEProviderNotFound;
             if (SubLayers.ContainsKey(subLayer.subLayerKey)) return FwpEAlreadyExists;
-            SubLayers[subLayer.subLayerKey] = new WfpSubLayerEntry(subLayer.subLayerKey, subLayer.displayData.name, provider, subLayer.weight);
+            SubLayers[subLayer.subLayerKey] = provider;
             return Win32Error.ERROR_SUCCESS;
         }
     }
