@@ -11,7 +11,7 @@ namespace Vanara.PInvoke.StandIn;
 
 public sealed record IpInterfaceEntry(NET_LUID Luid, uint Index, string Alias, bool Hardware);
 
-public sealed record IpRouteEntry(NET_LUID Luid, IPAddress Destination, byte PrefixLength, IPAddress? NextHop, uint Metric, MIB_IPFORWARD_PROTO Protocol)
+public sealed record IpRouteEntry(NET_LUID Luid, IPAddress Destination, byte PrefixLength, IPAddress? NextHop, uint Metric)
 {
     public override string ToString() => $"{Destination}/{PrefixLength} via {NextHop} on {Luid} metric {Metric}";
 }
@@ -230,7 +230,7 @@ public static class InMemoryIpHelper
         IPAddress? nextHop = row.NextHop.ToIPAddress();
         if (nextHop is not null && nextHop.AddressFamily != destination.AddressFamily)
             return false;
-        entry = new IpRouteEntry(row.InterfaceLuid, destination, row.DestinationPrefix.PrefixLength, nextHop, row.Metric, row.Protocol);
+        entry = new IpRouteEntry(row.InterfaceLuid, destination, row.DestinationPrefix.PrefixLength, nextHop, row.Metric);
         return true;
     }
 
