@@ -207,8 +207,6 @@ public static class FwpUClnt
             _allocations = allocations;
         }
 
-        public int Count => _items.Length;
-
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
