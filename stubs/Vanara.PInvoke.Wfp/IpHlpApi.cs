@@ -27,7 +27,6 @@ public static class IpHlpApi
 
     public enum NL_DAD_STATE
     {
-        IpDadStateInvalid = 0,
         IpDadStatePreferred = 4,
     }
 
@@ -35,7 +34,6 @@ public static class IpHlpApi
     {
         RouterDiscoveryDisabled = 0,
         RouterDiscoveryEnabled = 1,
-        RouterDiscoveryDhcp = 2,
         RouterDiscoveryUnchanged = -1,
     }
 
@@ -56,7 +54,6 @@ public static class IpHlpApi
     public struct MIB_IPFORWARD_ROW2
     {
         public NET_LUID InterfaceLuid;
-        public uint InterfaceIndex;
         public IP_ADDRESS_PREFIX DestinationPrefix;
         public SOCKADDR_INET NextHop;
         public uint Metric;
@@ -68,7 +65,6 @@ public static class IpHlpApi
     {
         public SOCKADDR_INET Address;
         public NET_LUID InterfaceLuid;
-        public uint InterfaceIndex;
         public byte OnLinkPrefixLength;
         public NL_DAD_STATE DadState;
     }
