@@ -7,7 +7,6 @@ public static class Ws2_32
 {
     public enum ADDRESS_FAMILY : ushort
     {
-        AF_UNSPEC = 0,
         AF_INET = 2,
         AF_INET6 = 23,
     }
@@ -56,19 +55,14 @@ public static class Ws2_32
     public struct SOCKADDR_IN
     {
         public ADDRESS_FAMILY sin_family;
-        public ushort sin_port;
         public IN_ADDR sin_addr;
-        public ulong sin_zero;
     }
 
     [StructLayout(LayoutKind.Sequential)]
     public struct SOCKADDR_IN6
     {
         public ADDRESS_FAMILY sin6_family;
-        public ushort sin6_port;
-        public uint sin6_flowinfo;
         public IN6_ADDR sin6_addr;
-        public uint sin6_scope_id;
     }
 
     /// <summary>SOCKADDR_INET union: the family field overlays both members' family.</summary>
