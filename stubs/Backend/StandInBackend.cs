@@ -215,7 +215,6 @@ public sealed record Forward(long Id, int PublicPort, int InternalPort, string P
 internal sealed class BackendState(List<Account> accounts, TimeSpan accessTtl, TimeSpan refreshTtl, TimeSpan leaseTtl)
 {
     public const string NearestRegion = "Frankfurt";
-    private const int MaxForwards = 5;
 
     // Which regions carry which protocol, and the nodes in each (node keys are what "save IP" pins).
     private static readonly Dictionary<string, string[]> Regions = new()
@@ -424,11 +423,6 @@ internal sealed class BackendState(List<Account> accounts, TimeSpan accessTtl, T
             Forward row;
             if (id == null)
             {
-                if (a.Forwards.Count >= MaxForwards)
-                {
-                    return Fail(409, "limit_reached", $"At most {MaxForwards} port forwards per account");
-                }
-
                 var used = _accounts.Values.SelectMany(x => x.Forwards.Values).Select(f => f.PublicPort).ToHashSet();
                 int port;
                 do
