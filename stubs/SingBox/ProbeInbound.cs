@@ -1,5 +1,5 @@
-// Stand-in for sing-box's mixed/socks/http inbound: SOCKS5 (CONNECT, UDP ASSOCIATE) and HTTP proxying
-// with the configured users, relayed directly from this process.
+// Stand-in for sing-box's mixed inbound: SOCKS5 with the configured users; CONNECT is relayed directly
+// from this process, and a UDP ASSOCIATE is granted for as long as its control connection lives.
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
@@ -75,11 +75,8 @@ internal sealed class ProbeInbound
         _log.Info($"{Prefix(id, sw)} inbound/{_type}[{_tag}]: inbound connection from {client.Client.RemoteEndPoint}");
         try
         {
-            int first = stream.ReadByte();
-            if (first == 5 && _type != "http")
+            if (stream.ReadByte() == 5)
                 await SocksAsync(client, stream, id, sw);
-            else if (first > 0 && _type != "socks")
-                await HttpAsync(stream, (byte)first, id, sw);
         }
         catch (EndOfStreamException)
         {
@@ -126,104 +123,13 @@ internal sealed class ProbeInbound
             using var udp = new UdpClient(new IPEndPoint(local.Address, 0));
             _log.Info($"{Prefix(id, sw)} inbound/{_type}[{_tag}]: inbound packet connection from {client.Client.RemoteEndPoint}");
             await s.WriteAsync(Reply(0, (IPEndPoint)udp.Client.LocalEndPoint!));
-            using var done = new CancellationTokenSource();
-            var relay = RelayUdpAsync(udp, id, sw, done.Token);
             // The association lives as long as its control connection.
             await s.CopyToAsync(Stream.Null);
-            done.Cancel();
-            await relay;
         }
         else
         {
             await s.WriteAsync(Reply(7, new IPEndPoint(IPAddress.Any, 0)));
         }
-    }
-
-    private async Task RelayUdpAsync(UdpClient udp, uint id, Stopwatch sw, CancellationToken ct)
-    {
-        IPEndPoint? clientEp = null;
-        bool logged = false;
-        try
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                var r = await udp.ReceiveAsync(ct);
-                if (clientEp is null || r.RemoteEndPoint.Equals(clientEp))
-                {
-                    clientEp = r.RemoteEndPoint;
-                    var ms = new MemoryStream(r.Buffer, 3, r.Buffer.Length - 3);
-                    if (r.Buffer.Length < 4 || r.Buffer[2] != 0) continue;     // fragments are not supported
-                    var (host, port) = await ReadAddressAsync(ms);
-                    var target = new IPEndPoint((await Dns.GetHostAddressesAsync(host, ct))[0], port);
-                    if (!logged)
-                    {
-                        logged = true;
-                        _log.Info($"{Prefix(id, sw)} {_outKind}[{_outTag}]: outbound packet connection to {host}:{port}");
-                    }
-                    await udp.SendAsync(r.Buffer.AsMemory(3 + (int)ms.Position), target, ct);
-                }
-                else
-                {
-                    // A reply datagram carries the same RSV/FRAG/address header, naming its source.
-                    byte[] header = Reply(0, r.RemoteEndPoint);
-                    header[0] = 0;
-                    await udp.SendAsync(header.Concat(r.Buffer).ToArray(), clientEp, ct);
-                }
-            }
-        }
-        catch (OperationCanceledException) { }
-    }
-
-    private async Task HttpAsync(NetworkStream s, byte first, uint id, Stopwatch sw)
-    {
-        var headerBytes = new List<byte> { first };
-        while (headerBytes.Count < 4 || !(headerBytes[^4] == '\r' && headerBytes[^3] == '\n' && headerBytes[^2] == '\r' && headerBytes[^1] == '\n'))
-        {
-            int b = s.ReadByte();
-            if (b < 0 || headerBytes.Count > 64 * 1024) throw new InvalidDataException("http: truncated request head");
-            headerBytes.Add((byte)b);
-        }
-        var lines = Encoding.ASCII.GetString(headerBytes.ToArray()).Split("\r\n");
-        var requestLine = lines[0].Split(' ');
-        if (requestLine.Length != 3) throw new InvalidDataException("http: bad request line");
-
-        if (_users.Count > 0)
-        {
-            string? auth = lines.FirstOrDefault(l => l.StartsWith("Proxy-Authorization: Basic ", StringComparison.OrdinalIgnoreCase));
-            string decoded = "";
-            try { decoded = auth is null ? "" : Encoding.UTF8.GetString(Convert.FromBase64String(auth[27..].Trim())); }
-            catch (FormatException) { }
-            int colon = decoded.IndexOf(':');
-            if (colon < 0 || !_users.TryGetValue(decoded[..colon], out var pw) || pw != decoded[(colon + 1)..])
-            {
-                await s.WriteAsync(Encoding.ASCII.GetBytes(
-                    "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"sing-box\"\r\nContent-Length: 0\r\n\r\n"));
-                throw new InvalidDataException("http: authentication failed");
-            }
-        }
-
-        if (requestLine[0] == "CONNECT")
-        {
-            int colon = requestLine[1].LastIndexOf(':');
-            string host = requestLine[1][..colon].Trim('[', ']');
-            int port = int.Parse(requestLine[1][(colon + 1)..]);
-            _log.Info($"{Prefix(id, sw)} inbound/{_type}[{_tag}]: inbound connection to {host}:{port}");
-            using var upstream = await ConnectAsync(host, port, id, sw);
-            await s.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
-            await PipeAsync(s, upstream.GetStream());
-            return;
-        }
-
-        var uri = new Uri(requestLine[1]);
-        _log.Info($"{Prefix(id, sw)} inbound/{_type}[{_tag}]: inbound connection to {uri.Host}:{uri.Port}");
-        using var origin = await ConnectAsync(uri.IdnHost, uri.Port, id, sw);
-        var rewritten = new StringBuilder($"{requestLine[0]} {uri.PathAndQuery} {requestLine[2]}\r\n");
-        foreach (var line in lines.Skip(1).Where(l => l.Length > 0 && !l.StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase)))
-            rewritten.Append(line).Append("\r\n");
-        rewritten.Append("\r\n");
-        var os = origin.GetStream();
-        await os.WriteAsync(Encoding.ASCII.GetBytes(rewritten.ToString()));
-        await PipeAsync(s, os);
     }
 
     private async Task<TcpClient> ConnectAsync(string host, int port, uint id, Stopwatch sw)

@@ -14,7 +14,6 @@ internal static class Program
     private static int Main(string[] args)
     {
         string? configPath = null;
-        string? workDir = null;
         if (args.Length == 0 || args[0] != "run")
             return Usage();
         for (int i = 1; i < args.Length; i++)
@@ -22,15 +21,13 @@ internal static class Program
             switch (args[i])
             {
                 case "-c" or "--config" when i + 1 < args.Length: configPath = args[++i]; break;
-                case "-D" or "--directory" when i + 1 < args.Length: workDir = args[++i]; break;
                 case "--disable-color": break;
                 default: return Usage();
             }
         }
 
-        if (workDir is not null)
-            Directory.SetCurrentDirectory(workDir);
-        configPath ??= "config.json";
+        if (configPath is null)
+            return Usage();
 
         var started = DateTime.UtcNow;
         JsonObject root;
@@ -60,7 +57,7 @@ internal static class Program
 
     private static int Usage()
     {
-        Console.Error.WriteLine("Usage: sing-box run -c <config.json> [-D <directory>] [--disable-color]");
+        Console.Error.WriteLine("Usage: sing-box run -c <config.json> [--disable-color]");
         return 1;
     }
 
@@ -95,7 +92,7 @@ internal static class Program
                     log.Warn($"inbound/tun[{tag}]: stand-in creates no TUN device " +
                              $"{Str(item, "interface_name") ?? "tun0"} ({addresses}, mtu {item["mtu"]?.ToString() ?? "9000"})");
                     break;
-                case "mixed" or "socks" or "http":
+                case "mixed":
                     string outTag = OutboundFor(route, tag, outbounds);
                     var inbound = new ProbeInbound(type, tag, item, outTag,
                         outbounds.TryGetValue(outTag, out var o) ? o : "outbound/direct", log);
@@ -120,7 +117,7 @@ internal static class Program
         // A WireGuard or Hysteria2 leg keeps one UDP socket bound to the default interface; when that
         // interface changes the socket is closed and the leg rebinds on the new one.
         var udpLegs = outbounds.Where(kv => kv.Value is "endpoint/wireguard" or "outbound/wireguard"
-                                            or "outbound/hysteria2" or "outbound/tuic").ToList();
+                                            or "outbound/hysteria2").ToList();
         var gate = new object();
         NetworkChange.NetworkAddressChanged += (_, _) =>
         {
@@ -192,22 +189,15 @@ internal sealed class ConfigException(string message) : Exception(message);
 internal sealed class EngineLog
 {
     private static readonly string[] Levels = { "trace", "debug", "info", "warn", "error", "fatal", "panic" };
-    private readonly bool _disabled;
     private readonly bool _timestamp;
     private readonly int _level;
-    private readonly TextWriter _out;
     private readonly object _gate = new();
 
     public EngineLog(JsonObject? config)
     {
-        _disabled = config?["disabled"]?.GetValue<bool>() ?? false;
         _timestamp = config?["timestamp"]?.GetValue<bool>() ?? false;
         int level = System.Array.IndexOf(Levels, Program.Str(config, "level") ?? "info");
         _level = level < 0 ? 2 : level;
-        string? output = Program.Str(config, "output");
-        _out = string.IsNullOrEmpty(output)
-            ? Console.Error
-            : new StreamWriter(new FileStream(output, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
     }
 
     public void Info(string message) => Write(2, "INFO", message);
@@ -217,12 +207,12 @@ internal sealed class EngineLog
 
     private void Write(int level, string label, string message)
     {
-        if ((_disabled && level < 5) || level < _level) return;
+        if (level < _level) return;
         string stamp = _timestamp ? DateTimeOffset.Now.ToString("zzz ").Replace(":", "") + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss ") : "";
         lock (_gate)
         {
-            _out.WriteLine(stamp + label + " " + message);
-            _out.Flush();
+            Console.Error.WriteLine(stamp + label + " " + message);
+            Console.Error.Flush();
         }
     }
 }

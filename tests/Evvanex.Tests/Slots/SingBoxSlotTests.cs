@@ -131,8 +131,8 @@ public sealed class SingBoxSlotTests
     {
         var (json, _) = Config("stealth");
         var root = JsonNode.Parse(json)!;
-        // Its log goes to a file, so the started line never reaches the tunnel.
-        root["log"]!["output"] = Path.Combine(Path.GetTempPath(), $"sb-{Guid.NewGuid():N}.log");
+        // Only warnings are logged, so the started line never reaches the tunnel.
+        root["log"]!["level"] = "warn";
         using var sb = new SingBoxTunnel { StartTimeout = TimeSpan.FromSeconds(1) };
 
         await Assert.ThrowsAsync<SingBoxStartTimeoutException>(() =>
@@ -140,7 +140,6 @@ public sealed class SingBoxSlotTests
 
         Assert.Null(sb.EngineProcessId);
         Assert.False(KillSwitchHandover.HasParked);
-        File.Delete((string)root["log"]!["output"]!);
     }
 
     [Fact]
