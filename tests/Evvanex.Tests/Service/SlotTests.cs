@@ -40,7 +40,7 @@ public sealed class SlotTests
         Assert.True(condition());
     }
 
-    private static bool IsOurEngine(Process p)
+    internal static bool IsOurEngine(Process p)
     {
         try { return p.MainModule?.FileName == SingBoxTunnel.ExecutablePath; }
         catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { return false; }

@@ -138,7 +138,7 @@ public sealed class SingBoxSlotTests
         await Assert.ThrowsAsync<SingBoxStartTimeoutException>(() =>
             sb.StartAsync(root.ToJsonString(), IPAddress.Loopback, 443, false, true, CancellationToken.None));
 
-        Assert.Null(sb.EngineProcessId);
+        Assert.DoesNotContain(Process.GetProcesses(), Service.SlotTests.IsOurEngine);
         Assert.False(KillSwitchHandover.HasParked);
     }
 
@@ -163,7 +163,8 @@ public sealed class SingBoxSlotTests
         using var sb = new SingBoxTunnel();
         await sb.StartAsync(json, IPAddress.Loopback, 51820, true, false, CancellationToken.None);
 
-        Process.GetProcessById(sb.EngineProcessId!.Value).Kill();
+        using (var engine = Process.GetProcesses().Single(Service.SlotTests.IsOurEngine))
+            engine.Kill();
         await WaitUntil(() => !sb.IsUp);
 
         sb.Stop(keepKillSwitch: true);
@@ -181,7 +182,7 @@ public sealed class SingBoxSlotTests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             sb.StartAsync(json, IPAddress.Loopback, 443, false, true, cts.Token));
-        Assert.Null(sb.EngineProcessId);
+        Assert.DoesNotContain(Process.GetProcesses(), Service.SlotTests.IsOurEngine);
         Assert.False(sb.IsUp);
     }
 }
