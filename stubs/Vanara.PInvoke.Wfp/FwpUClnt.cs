@@ -33,7 +33,6 @@ public static class FwpUClnt
 
     public enum FWP_DATA_TYPE : uint
     {
-        FWP_EMPTY = 0,
         FWP_UINT8 = 1,
         FWP_UINT16 = 2,
         FWP_UINT32 = 3,
@@ -122,7 +121,6 @@ public static class FwpUClnt
     public struct FWP_VALUE0
     {
         public FWP_DATA_TYPE type;
-        public byte uint8;
         public ushort uint16;
         public uint uint32;
         public ulong uint64;
@@ -195,17 +193,12 @@ public static class FwpUClnt
         public ulong filterId;
     }
 
-    /// <summary>Result of an enumeration: the items and the condition memory they point into, freed on dispose.</summary>
+    /// <summary>Result of an enumeration. Its items point into no native memory, so disposing frees nothing.</summary>
     public sealed class SafeFwpmArray<T> : IEnumerable<T>, IDisposable where T : struct
     {
         private readonly T[] _items;
-        private readonly List<nint> _allocations;
 
-        internal SafeFwpmArray(T[] items, List<nint> allocations)
-        {
-            _items = items;
-            _allocations = allocations;
-        }
+        internal SafeFwpmArray(T[] items) => _items = items;
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
 
@@ -213,9 +206,6 @@ public static class FwpUClnt
 
         public void Dispose()
         {
-            foreach (nint p in _allocations)
-                Marshal.FreeCoTaskMem(p);
-            _allocations.Clear();
         }
     }
 

@@ -103,14 +103,8 @@ public static class InMemoryWfpEngine
         if (v6Layer is null) return FwpELayerNotFound;
         if (filter.action.type is not (FWP_ACTION_TYPE.FWP_ACTION_BLOCK or FWP_ACTION_TYPE.FWP_ACTION_PERMIT)) return FwpEInvalidActionType;
 
-        ulong weight;
-        switch (filter.weight.type)
-        {
-            case FWP_DATA_TYPE.FWP_UINT64: weight = filter.weight.uint64; break;
-            case FWP_DATA_TYPE.FWP_UINT8 when filter.weight.uint8 <= 15: weight = (ulong)filter.weight.uint8 << 60; break;
-            case FWP_DATA_TYPE.FWP_EMPTY: weight = 0; break;
-            default: return FwpEInvalidWeight;
-        }
+        if (filter.weight.type != FWP_DATA_TYPE.FWP_UINT64) return FwpEInvalidWeight;
+        ulong weight = filter.weight.uint64;
 
         var conditions = new List<WfpConditionEntry>();
         if (filter.numFilterConditions > 0 && filter.filterCondition == 0) return FwpENullPointer;
@@ -140,44 +134,18 @@ public static class InMemoryWfpEngine
             return Filters.RemoveAll(f => match(f)) > 0 ? Win32Error.ERROR_SUCCESS : FwpEFilterNotFound;
     }
 
-    /// <summary>Hands out FWPM_FILTER0 copies whose condition arrays (and their pointed-to values) the result owns.</summary>
+    /// <summary>Hands out the key, display name and sublayer of every filter: what the startup sweep reads.</summary>
     internal static Win32Error EnumFilters(HFWPENG engine, out SafeFwpmArray<FWPM_FILTER0> result)
     {
-        result = new SafeFwpmArray<FWPM_FILTER0>(Array.Empty<FWPM_FILTER0>(), new List<nint>());
+        result = new SafeFwpmArray<FWPM_FILTER0>(Array.Empty<FWPM_FILTER0>());
         if (!IsOpen(engine)) return Win32Error.ERROR_INVALID_HANDLE;
-        WfpFilterEntry[] snapshot;
-        lock (Gate) snapshot = Filters.ToArray();
-
-        var allocations = new List<nint>();
-        var items = new FWPM_FILTER0[snapshot.Length];
-        int condSize = Marshal.SizeOf<FWPM_FILTER_CONDITION0>();
-        for (int i = 0; i < snapshot.Length; i++)
-        {
-            WfpFilterEntry f = snapshot[i];
-            nint conds = 0;
-            if (f.Conditions.Count > 0)
-            {
-                conds = Marshal.AllocCoTaskMem(condSize * f.Conditions.Count);
-                allocations.Add(conds);
-                for (int j = 0; j < f.Conditions.Count; j++)
-                    Marshal.StructureToPtr(WriteCondition(f.Conditions[j], allocations), conds + j * condSize, false);
-            }
-
-            items[i] = new FWPM_FILTER0
+        lock (Gate)
+            result = new SafeFwpmArray<FWPM_FILTER0>(Filters.Select(f => new FWPM_FILTER0
             {
                 filterKey = f.Key,
                 displayData = new FWPM_DISPLAY_DATA0 { name = f.Name },
-                layerKey = f.LayerKey,
                 subLayerKey = f.SubLayerKey,
-                weight = new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_UINT64, uint64 = f.Weight },
-                numFilterConditions = (uint)f.Conditions.Count,
-                filterCondition = conds,
-                action = new FWPM_ACTION0 { type = f.Action },
-                filterId = f.Id,
-            };
-        }
-
-        result = new SafeFwpmArray<FWPM_FILTER0>(items, allocations);
+            }).ToArray());
         return Win32Error.ERROR_SUCCESS;
     }
 
@@ -252,45 +220,5 @@ public static class InMemoryWfpEngine
         FWP_DATA_TYPE.FWP_UINT16 => v.uint16,
         FWP_DATA_TYPE.FWP_UINT32 => v.uint32,
         _ => v.byteArray16.byteArray16,
-    };
-
-    private static FWPM_FILTER_CONDITION0 WriteCondition(WfpConditionEntry c, List<nint> allocations)
-    {
-        var cv = new FWP_CONDITION_VALUE0 { type = c.Type };
-        switch (c.Value)
-        {
-            case byte b: cv.uint8 = b; break;
-            case ushort s: cv.uint16 = s; break;
-            case uint u: cv.uint32 = u; break;
-            case ulong l:
-                cv.uint64 = Marshal.AllocCoTaskMem(8);
-                allocations.Add(cv.uint64);
-                Marshal.WriteInt64(cv.uint64, unchecked((long)l));
-                break;
-            case byte[] bytes when c.Type == FWP_DATA_TYPE.FWP_BYTE_ARRAY16_TYPE:
-                cv.byteArray16 = new FWP_BYTE_ARRAY16 { byteArray16 = bytes };
-                break;
-            case byte[] bytes:
-                cv.byteBlob.size = (uint)bytes.Length;
-                cv.byteBlob.data = Marshal.AllocCoTaskMem(bytes.Length);
-                allocations.Add(cv.byteBlob.data);
-                Marshal.Copy(bytes, 0, cv.byteBlob.data, bytes.Length);
-                break;
-            case WfpRange r:
-                cv.rangeValue = Marshal.AllocCoTaskMem(Marshal.SizeOf<FWP_RANGE0>());
-                allocations.Add(cv.rangeValue);
-                Marshal.StructureToPtr(new FWP_RANGE0 { valueLow = WriteValue(r.Low), valueHigh = WriteValue(r.High) }, cv.rangeValue, false);
-                break;
-        }
-
-        return new FWPM_FILTER_CONDITION0 { fieldKey = c.FieldKey, matchType = c.MatchType, conditionValue = cv };
-    }
-
-    private static FWP_VALUE0 WriteValue(object v) => v switch
-    {
-        ushort s => new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_UINT16, uint16 = s },
-        uint u => new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_UINT32, uint32 = u },
-        byte[] b => new FWP_VALUE0 { type = FWP_DATA_TYPE.FWP_BYTE_ARRAY16_TYPE, byteArray16 = new FWP_BYTE_ARRAY16 { byteArray16 = b } },
-        _ => throw new ArgumentException("Unsupported range bound.", nameof(v)),
     };
 }

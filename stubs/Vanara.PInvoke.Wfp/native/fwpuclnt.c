@@ -1,6 +1,6 @@
 /* Stand-in for fwpuclnt.dll's engine-handle exports (FwpmEngineOpen0/FwpmEngineClose0), built as a Linux shared
    object so the [DllImport("fwpuclnt.dll")] declarations in the tunnel library resolve. Only local sessions are
-   served; the providers, sublayers and filters behind a handle live in the managed in-memory engine. */
+   opened (the server name is not read); the providers, sublayers and filters behind a handle live in the managed in-memory engine. */
 #include <stdint.h>
 #include <stddef.h>
 #include <pthread.h>
@@ -9,9 +9,7 @@
 #define ERROR_INVALID_HANDLE 6u
 #define ERROR_INVALID_PARAMETER 87u
 #define RPC_S_UNKNOWN_AUTHN_SERVICE 1747u
-#define RPC_S_SERVER_UNAVAILABLE 1722u
 #define RPC_C_AUTHN_WINNT 10u
-#define RPC_C_AUTHN_DEFAULT 0xFFFFFFFFu
 #define MAX_OPEN 1024
 
 static pthread_mutex_t gate = PTHREAD_MUTEX_INITIALIZER;
@@ -21,15 +19,13 @@ static uintptr_t next_handle = 0x5F000;
 uint32_t FwpmEngineOpen0(const uint16_t *serverName, uint32_t authnService, void *authIdentity,
                          const void *session, void **engineHandle)
 {
+    (void)serverName;
     (void)authIdentity;
     (void)session;
     if (engineHandle == NULL)
         return ERROR_INVALID_PARAMETER;
     *engineHandle = NULL;
-    /* Remote base filtering engines are not reachable from here. */
-    if (serverName != NULL && serverName[0] != 0)
-        return RPC_S_SERVER_UNAVAILABLE;
-    if (authnService != RPC_C_AUTHN_WINNT && authnService != RPC_C_AUTHN_DEFAULT)
+    if (authnService != RPC_C_AUTHN_WINNT)
         return RPC_S_UNKNOWN_AUTHN_SERVICE;
 
     uint32_t result = ERROR_INVALID_HANDLE;
