@@ -25,7 +25,6 @@ public sealed class Adapter : IDisposable
         public required NET_LUID Luid;
         public int Handles;
         public WireGuard.WgConfig? Config;
-        public bool Up;
     }
 
     private static readonly Dictionary<string, Device> Devices = new(StringComparer.OrdinalIgnoreCase);
@@ -75,14 +74,14 @@ public sealed class Adapter : IDisposable
 
     /// <summary>
     /// Parses wg-quick lines ([Interface]: PrivateKey, ListenPort, Address, MTU; [Peer]: PublicKey, PresharedKey,
-    /// AllowedIPs, Endpoint, PersistentKeepalive). Endpoint host names are resolved here, so an unresolvable one
-    /// throws <see cref="SocketException"/>. Anything else wrong is reported on the error event and returns false.
+    /// AllowedIPs, Endpoint, PersistentKeepalive); only the values the tunnel reads back are kept. Endpoint host names
+    /// are resolved here, so an unresolvable one throws <see cref="SocketException"/>. Anything else wrong is reported
+    /// on the error event and returns false.
     /// </summary>
     public bool ParseConfFile(string[] lines, out WireGuard.WgConfig config)
     {
         config = new WireGuard.WgConfig();
         var peers = new List<WireGuard.WGPeer>();
-        var addresses = new List<WireGuard.IpNetwork>();
         WireGuard.WGPeer? peer = null;
         string? section = null;
         bool sawInterface = false;
@@ -130,14 +129,13 @@ public sealed class Adapter : IDisposable
                         config.PrivateKey = priv;
                         break;
                     case "listenport":
-                        if (!ushort.TryParse(value, out ushort port)) return Fail(n, "invalid ListenPort");
-                        config.ListenPort = port;
+                        if (!ushort.TryParse(value, out _)) return Fail(n, "invalid ListenPort");
                         break;
                     case "address":
                         foreach (string part in SplitList(value))
                         {
                             if (!TryNetwork(part, out var net)) return Fail(n, $"invalid Address \"{part}\"");
-                            addresses.Add(net);
+                            if (config.InterfaceNetwork.Network is null) config.InterfaceNetwork = net;
                         }
 
                         break;
@@ -158,8 +156,7 @@ public sealed class Adapter : IDisposable
                         peer.PublicKey = pub;
                         break;
                     case "presharedkey":
-                        if (!TryKey(value, out byte[] psk)) return Fail(n, "invalid PresharedKey");
-                        peer.PresharedKey = psk;
+                        if (!TryKey(value, out _)) return Fail(n, "invalid PresharedKey");
                         break;
                     case "allowedips":
                         var allowed = new List<WireGuard.IpNetwork>(peer.AllowedIPs);
@@ -172,13 +169,11 @@ public sealed class Adapter : IDisposable
                         peer.AllowedIPs = allowed.ToArray();
                         break;
                     case "endpoint":
-                        if (!TryEndpoint(value, out IPEndPoint? endpoint)) return Fail(n, $"invalid Endpoint \"{value}\"");
-                        peer.Endpoint = endpoint;
+                        if (!TryEndpoint(value)) return Fail(n, $"invalid Endpoint \"{value}\"");
                         break;
                     case "persistentkeepalive":
-                        if (value.Equals("off", StringComparison.OrdinalIgnoreCase)) { peer.PersistentKeepalive = 0; break; }
-                        if (!ushort.TryParse(value, out ushort keepalive)) return Fail(n, "invalid PersistentKeepalive");
-                        peer.PersistentKeepalive = keepalive;
+                        if (!value.Equals("off", StringComparison.OrdinalIgnoreCase) && !ushort.TryParse(value, out _))
+                            return Fail(n, "invalid PersistentKeepalive");
                         break;
                     default:
                         return Fail(n, $"unsupported [Peer] key \"{line[..eq].Trim()}\"");
@@ -193,8 +188,6 @@ public sealed class Adapter : IDisposable
         if (!sawInterface || config.PrivateKey.Length == 0) return Fail(-1, "missing [Interface] PrivateKey");
         if (peers.Any(p => p.PublicKey.Length == 0)) return Fail(-1, "a [Peer] has no PublicKey");
 
-        config.InterfaceAddresses = addresses.ToArray();
-        if (addresses.Count > 0) config.InterfaceNetwork = addresses[0];
         config.Peers = peers.ToArray();
         return true;
     }
@@ -215,9 +208,9 @@ public sealed class Adapter : IDisposable
         }
 
         lock (Devices) device.Config = stored;
-        Info($"Configuration set: listen port {(stored.ListenPort == 0 ? "random" : stored.ListenPort)}, {stored.Peers.Length} peer(s).");
+        Info($"Configuration set: {stored.Peers.Length} peer(s).");
         foreach (var p in stored.Peers)
-            Info($"Peer {Convert.ToBase64String(p.PublicKey)[..8]}… endpoint {p.Endpoint?.ToString() ?? "(none)"}, allowed IPs {string.Join(", ", p.AllowedIPs)}.");
+            Info($"Peer {Convert.ToBase64String(p.PublicKey)[..8]}…, allowed IPs {string.Join(", ", p.AllowedIPs)}.");
     }
 
     public WireGuard.WgConfig GetConfiguration()
@@ -255,7 +248,6 @@ public sealed class Adapter : IDisposable
             return false;
         }
 
-        lock (Devices) device.Up = up;
         Info(up ? "Interface up." : "Interface down.");
         return true;
     }
@@ -299,22 +291,15 @@ public sealed class Adapter : IDisposable
         return true;
     }
 
-    private static bool TryEndpoint(string text, out IPEndPoint? endpoint)
+    private static bool TryEndpoint(string text)
     {
-        endpoint = null;
         int colon = text.LastIndexOf(':');
         if (colon <= 0 || !ushort.TryParse(text[(colon + 1)..], out ushort port) || port == 0) return false;
         string host = text[..colon];
         if (host.StartsWith('[') && host.EndsWith(']')) host = host[1..^1];
-        if (!IPAddress.TryParse(host, out IPAddress? address))
-        {
-            // Throws SocketException when the name does not resolve.
-            IPAddress[] resolved = Dns.GetHostAddresses(host);
-            address = resolved.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? resolved.FirstOrDefault();
-            if (address is null) throw new SocketException((int)SocketError.HostNotFound);
-        }
-
-        endpoint = new IPEndPoint(address, port);
+        // Throws SocketException when the name does not resolve.
+        if (!IPAddress.TryParse(host, out _) && Dns.GetHostAddresses(host).Length == 0)
+            throw new SocketException((int)SocketError.HostNotFound);
         return true;
     }
 

@@ -65,10 +65,7 @@ public static class WireGuard
     public sealed class WGPeer
     {
         public byte[] PublicKey { get; set; } = Array.Empty<byte>();
-        public byte[]? PresharedKey { get; set; }
-        public IPEndPoint? Endpoint { get; set; }
         public IpNetwork[] AllowedIPs { get; set; } = Array.Empty<IpNetwork>();
-        public ushort PersistentKeepalive { get; set; }
 
         /// <summary>Default (year 1) until a handshake completes.</summary>
         public DateTime LastHandshake { get; set; }
@@ -81,8 +78,6 @@ public static class WireGuard
     public sealed class WgConfig
     {
         public byte[] PrivateKey { get; set; } = Array.Empty<byte>();
-        public ushort ListenPort { get; set; }
-        public IpNetwork[] InterfaceAddresses { get; set; } = Array.Empty<IpNetwork>();
 
         /// <summary>The first [Interface] Address.</summary>
         public IpNetwork InterfaceNetwork { get; set; }
