@@ -1,5 +1,6 @@
 // Stand-in for the EvvaNex backend: an in-memory server for the routes EvvanexHttpApi calls
 // (sign-in with password or e-mailed code, token refresh, account, regions, leases, port forwards).
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -358,7 +359,7 @@ internal sealed class BackendState(List<Account> accounts, TimeSpan accessTtl, T
             else
             {
                 // Two nodes per region; pick the one with fewer live leases.
-                node = Enumerable.Range(1, 2).Select(i => NodeFor(region, i))
+                node = Enumerable.Range(1, 2).Select(i => NodeFor(region, i, host))
                     .OrderBy(n => _leases.Values.Count(l => l.Node == n)).First();
             }
 
@@ -530,7 +531,7 @@ internal sealed class BackendState(List<Account> accounts, TimeSpan accessTtl, T
             """;
     }
 
-    private Node NodeFor(string region, int index)
+    private Node NodeFor(string region, int index, string host)
     {
         var key = $"{new string(region.Where(char.IsLetter).Take(3).ToArray()).ToLowerInvariant()}-{index}";
         if (_nodes.TryGetValue(key, out var node))
@@ -538,9 +539,14 @@ internal sealed class BackendState(List<Account> accounts, TimeSpan accessTtl, T
             return node;
         }
 
-        // The IKEv2 server certificate is real (self-signed for the node's name) so clients can parse and pin it.
+        // The IKEv2 server certificate is real (self-signed for the node's name and for the host handed out as its
+        // server address) so clients can parse, check and pin it.
         using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var req = new CertificateRequest($"CN={key}.vpn.evvanex.example", ec, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName($"{key}.vpn.evvanex.example");
+        if (IPAddress.TryParse(host, out var address)) names.AddIpAddress(address); else names.AddDnsName(host);
+        req.CertificateExtensions.Add(names.Build());
         using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
         node = new Node(key, region, index,
             Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
