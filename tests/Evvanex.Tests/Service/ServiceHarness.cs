@@ -132,7 +132,8 @@ internal sealed class ServiceHarness : IAsyncDisposable
                 else if (e.Id is { } id && _pending.TryRemove(id, out var answer)) answer.TrySetResult(e);
             }
         }
-        catch (Exception ex) when (ex is IOException or ObjectDisposedException or OperationCanceledException) { }
+        // A read that starts after DisposeAsync meets the disposed line buffer (NotSupportedException).
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException or OperationCanceledException or NotSupportedException) { }
     }
 
     public async ValueTask DisposeAsync()
