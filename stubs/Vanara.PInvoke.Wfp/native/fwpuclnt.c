@@ -1,6 +1,7 @@
 /* Stand-in for fwpuclnt.dll's engine-handle exports (FwpmEngineOpen0/FwpmEngineClose0), built as a Linux shared
    object so the [DllImport("fwpuclnt.dll")] declarations in the tunnel library resolve. Only local sessions are
-   opened (the server name is not read); the providers, sublayers and filters behind a handle live in the managed in-memory engine. */
+   opened (the server name is not read); the providers, sublayers and filters behind a handle live in the managed
+   in-memory engine. */
 #include <stdint.h>
 #include <stddef.h>
 #include <pthread.h>
