@@ -105,6 +105,12 @@ public sealed class WireGuardNtTunnelTests
         Assert.Equal(policy, Filters.Count);
         Assert.DoesNotContain(Filters, f => parked.Contains(f.Id));
 
+        // A start whose own kill switch is not installed (no DNS to lock) leaves the parked one up.
+        tunnel.StopKeepingKillSwitch();
+        await tunnel.StartAsync(WgQuick().Replace($"DNS = {VpnDns}\n", "").Replace("127.66.0.2", "127.66.0.1"));
+        Assert.True(KillSwitchHandover.HasParked);
+        KillSwitchHandover.DisposeParked();
+
         tunnel.Stop();
         AssertNothingLeftBehind();
     }

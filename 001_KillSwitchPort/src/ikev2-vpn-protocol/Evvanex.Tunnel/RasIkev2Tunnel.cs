@@ -285,7 +285,8 @@ public sealed class RasIkev2Tunnel : IDisposable
                 _handedOverEntry = null;
         }
 
-        KillSwitchHandover.DisposeParked();
+        // With no kill switch of our own installed, the parked one stays.
+        if (_wfp is not null) KillSwitchHandover.DisposeParked();
     }
 
     public void Stop(bool keepKillSwitch)

@@ -647,13 +647,13 @@ public sealed class WireGuardNtTunnel : IDisposable
         cancellationToken.ThrowIfCancellationRequested();
 
         // Kill-switch: install a WFP session bound to this tunnel's LUID, then release any session
-        // parked during a handover.
+        // parked during a handover. A failed install keeps the parked one.
         var wfpSw = Stopwatch.StartNew();
         _wfp?.Dispose();
         _wfpTunnelLuidValue = luid.Value;
         _wfpDnsServers = wgConfig.DnsAddresses is { Length: > 0 } ? wgConfig.DnsAddresses : null;
         _wfp = EvvanexWfpSession.TryInstall(_wfpTunnelLuidValue, _wfpDnsServers, AllowLan, WgDiag);
-        KillSwitchHandover.DisposeParked();
+        if (_wfp is not null) KillSwitchHandover.DisposeParked();
         WgDiag($"[WG] WFP install: {wfpSw.ElapsedMilliseconds}ms");
 
         var dnsSw = Stopwatch.StartNew();
