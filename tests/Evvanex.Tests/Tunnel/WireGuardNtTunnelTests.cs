@@ -45,7 +45,10 @@ public sealed class WireGuardNtTunnelTests
     public async Task StartGoesThroughEveryStepAndStopLeavesNothingBehind()
     {
         var log = new ConcurrentQueue<string>();
+        string path = Environment.GetEnvironmentVariable("PATH") + Path.PathSeparator + Path.GetTempPath();
+        Environment.SetEnvironmentVariable("PATH", path);
         using var tunnel = new WireGuardNtTunnel { WireGuardLog = log.Enqueue };
+        Assert.EndsWith(path, Environment.GetEnvironmentVariable("PATH")); // native folders go in front of the rest
         await tunnel.StartAsync(WgQuick());
 
         Assert.True(tunnel.IsUp);

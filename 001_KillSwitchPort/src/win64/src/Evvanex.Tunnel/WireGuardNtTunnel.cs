@@ -494,7 +494,7 @@ public sealed class WireGuardNtTunnel : IDisposable
         string path = Environment.GetEnvironmentVariable("PATH") ?? "";
         Environment.SetEnvironmentVariable(
             "PATH",
-            string.Join(Path.PathSeparator, new[] { x64, x86, path }.Where(Directory.Exists)));
+            string.Join(Path.PathSeparator, new[] { x64, x86 }.Where(Directory.Exists).Append(path)));
     }
 
     private static string ConfFilePath
