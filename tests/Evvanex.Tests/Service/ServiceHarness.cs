@@ -46,7 +46,7 @@ internal sealed class ServiceHarness : IAsyncDisposable
                 Hub.Remove(session);
                 Tunnels.EndPreTunnelDnsOf(session);
                 await session.DisposeAsync();
-                router.OnClientDisconnected();
+                if (session.Greeted) router.OnClientDisconnected();
             }
         });
 

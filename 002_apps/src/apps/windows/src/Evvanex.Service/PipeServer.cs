@@ -149,7 +149,7 @@ public sealed class PipeServer : BackgroundService
             _tunnels.EndPreTunnelDnsOf(session);
             await session.DisposeAsync().ConfigureAwait(false);
             Log.Information("IPC: app disconnected (PID {Pid})", pid);
-            _router.OnClientDisconnected();
+            if (session.Greeted) _router.OnClientDisconnected();
         }
     }
 

@@ -48,7 +48,7 @@ public sealed class SessionKeeper
 
     public void OnClientAttached() => Interlocked.Increment(ref this._attached);
 
-    // The router reports every ended session, greeted or not, so the count never goes below zero.
+    // Only a greeted session reports its end; the count still never goes below zero.
     public void OnClientDisconnected()
     {
         int seen, next;
