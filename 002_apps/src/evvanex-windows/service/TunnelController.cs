@@ -377,7 +377,11 @@ public sealed class TunnelController : IDisposable
     private async Task RetireAsync(TunnelSlot slot)
     {
         IDisposable? instance;
-        lock (_gate) { instance = TakeLocked(slot, null); }
+        lock (_gate)
+        {
+            instance = TakeLocked(slot, null);
+            if (instance is not null && _active?.Slot == slot) _active = null;
+        }
         if (instance is not null)
             await Task.Run(() => StopInstance(instance, keepKillSwitch: true)).ConfigureAwait(false);
     }
