@@ -68,7 +68,7 @@ public sealed class IpcServerSession : IAsyncDisposable
                 _ = Task.Run(() => DispatchAsync(id, msg.Method, msg.Params, requestCts));
             }
         }
-        catch (Exception e) when (e is OperationCanceledException or IOException or InvalidDataException or ObjectDisposedException)
+        catch (Exception e) when (e is OperationCanceledException or IOException or InvalidDataException or ObjectDisposedException or JsonException)
         {
             // The peer went away or we were told to stop — both are the normal way out.
         }
