@@ -43,6 +43,11 @@ public sealed class IpcClient : IAsyncDisposable
             await pipe.DisposeAsync().ConfigureAwait(false);
             throw new IpcUnavailableException("The EvvaNex VPN service is not running.", ex);
         }
+        catch (OperationCanceledException)
+        {
+            await pipe.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         var rejection = verifyServer?.Invoke(pipe);
         if (rejection is not null)
