@@ -95,7 +95,7 @@ internal static class RegionFlagPaths
         {
             if (char.IsLetterOrDigit(ch))
                 sb.Append(ch);
-            else if (ch is ' ' or '\'' or '-' or '’')
+            else if (ch is ' ' or '-')
                 sb.Append(' ');
         }
 
@@ -229,6 +229,9 @@ internal static class RegionFlagPaths
             var trailingComma = TrailingCommaCountry.Match(trimmed);
             if (trailingComma.Success)
                 return trimmed[..trailingComma.Index].TrimEnd(' ', ',').Trim();
+
+            if (head.Length == 2 && TwoLetterWordStart.IsMatch(head))
+                return tail.Length > 0 ? StripTrailingCountryTokens(tail) : null;
 
             return head;
         }
