@@ -93,9 +93,11 @@ public sealed class ClientHub : IDisposable
     private List<(TunnelSlot Slot, string Protocol)> FindLost()
     {
         var lost = new List<(TunnelSlot, string)>();
-        var (wg, ike, sb) = this._tunnels.Snapshot();
-        lock (this._gate)
+        // Snapshot and bookkeeping under one lock of their own: an older snapshot applied after a
+        // newer one would put back a handle already reported lost.
+        lock (this._upHandles)
         {
+            var (wg, ike, sb) = this._tunnels.Snapshot();
             foreach (var (slot, status, protocol) in new[]
                      {
                          (TunnelSlot.WireGuard, wg, "wg"), (TunnelSlot.Ikev2, ike, "ike"), (TunnelSlot.SingBox, sb, "sb"),
