@@ -25,19 +25,19 @@ public sealed class EvvanexRepository
 
     public async Task<Result<string>> RequestLoginOtpAsync(string username, CancellationToken cancellationToken = default)
     {
-        var u = username.Trim();
-        if (u.Length == 0)
+        var userTrim = username.Trim();
+        if (userTrim.Length == 0)
         {
             return Result<string>.Failure(new Exception("Username required"));
         }
 
         try
         {
-            var resp = await _api.LoginOtpRequestAsync(new LoginOtpRequestBody(u), cancellationToken).ConfigureAwait(false);
+            var resp = await _api.LoginOtpRequestAsync(new LoginOtpRequestBody(userTrim), cancellationToken).ConfigureAwait(false);
             if (resp.Ok)
             {
-                var m = resp.Message?.Trim();
-                return Result<string>.Success(string.IsNullOrEmpty(m) ? "Check your email for a code." : m);
+                var message = resp.Message?.Trim();
+                return Result<string>.Success(string.IsNullOrEmpty(message) ? "Check your email for a code." : message);
             }
 
             var err = resp.Message?.Trim();
@@ -88,15 +88,15 @@ public sealed class EvvanexRepository
         }
         catch (EvvanexHttpException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Forbidden)
         {
-            var msg = ParseLoginApiError(ex.ResponseBody ?? "");
-            if (msg?.Error == "wrong_account_type")
+            var apiError = ParseLoginApiError(ex.ResponseBody ?? "");
+            if (apiError?.Error == "wrong_account_type")
             {
-                return Result<Unit>.Failure(new LoginWrongAccountTypeException(msg.Message));
+                return Result<Unit>.Failure(new LoginWrongAccountTypeException(apiError.Message));
             }
 
-            if (msg?.Error == "vpn_inactive")
+            if (apiError?.Error == "vpn_inactive")
             {
-                var status = msg.AccountStatus?.Trim();
+                var status = apiError.AccountStatus?.Trim();
                 if (string.IsNullOrEmpty(status))
                 {
                     status = "VPN access is not active for this account.";
@@ -227,14 +227,14 @@ public sealed class EvvanexRepository
                 return Result<AccountStatusInfo>.Failure(new Exception(res.Error ?? "Could not load account"));
             }
 
-            var u = res.Username?.Trim() ?? "";
-            var st = res.AccountStatus?.Trim() ?? "";
-            if (u.Length == 0 || st.Length == 0)
+            var username = res.Username?.Trim() ?? "";
+            var accountStatus = res.AccountStatus?.Trim() ?? "";
+            if (username.Length == 0 || accountStatus.Length == 0)
             {
                 return Result<AccountStatusInfo>.Failure(new Exception("Invalid server response"));
             }
 
-            return Result<AccountStatusInfo>.Success(new AccountStatusInfo(u, st));
+            return Result<AccountStatusInfo>.Success(new AccountStatusInfo(username, accountStatus));
         }
         catch (EvvanexHttpException ex)
         {
@@ -341,17 +341,17 @@ public sealed class EvvanexRepository
         }
 
         var device = await _store.EnsureDeviceIdAsync(cancellationToken).ConfigureAwait(false);
-        var nk = preferredNodeKey?.Trim();
-        if (string.IsNullOrEmpty(nk))
+        var nodeKey = preferredNodeKey?.Trim();
+        if (string.IsNullOrEmpty(nodeKey))
         {
-            nk = null;
+            nodeKey = null;
         }
 
         try
         {
             var res = await _api.LeaseCreateAsync(
                 $"Bearer {token}",
-                new LeaseCreateRequest(region, device, nk, protocol),
+                new LeaseCreateRequest(region, device, nodeKey, protocol),
                 cancellationToken).ConfigureAwait(false);
             if (!res.Ok || string.IsNullOrWhiteSpace(res.LeaseToken))
             {
@@ -531,8 +531,8 @@ public sealed class EvvanexRepository
 
     public async Task<bool> IsLoggedInAsync(CancellationToken cancellationToken = default)
     {
-        var a = await _store.GetAccessTokenAsync(cancellationToken).ConfigureAwait(false);
-        return !string.IsNullOrWhiteSpace(a);
+        var accessToken = await _store.GetAccessTokenAsync(cancellationToken).ConfigureAwait(false);
+        return !string.IsNullOrWhiteSpace(accessToken);
     }
 
     public async Task<Result<(List<PortForwardEntry> Forwards, bool GloballyEnabled)>> FetchPortForwardsAsync(

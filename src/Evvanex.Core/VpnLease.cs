@@ -68,11 +68,11 @@ public sealed record StealthLeaseParams(
         var host = dto.ServerHost?.Trim() ?? "";
         var vlessUuid = dto.VlessUuid?.Trim() ?? "";
         var hy2Password = dto.Hy2Password ?? "";
-        var r = dto.Reality;
-        var h = dto.Hysteria2;
-        var pubKey = r?.PublicKey?.Trim() ?? "";
-        var shortId = r?.ShortId?.Trim() ?? "";
-        var sni = r?.Sni?.Trim() ?? "";
+        var reality = dto.Reality;
+        var hysteria2 = dto.Hysteria2;
+        var pubKey = reality?.PublicKey?.Trim() ?? "";
+        var shortId = reality?.ShortId?.Trim() ?? "";
+        var sni = reality?.Sni?.Trim() ?? "";
 
         if (host.Length == 0
             || vlessUuid.Length == 0
@@ -84,16 +84,16 @@ public sealed record StealthLeaseParams(
             return null;
         }
 
-        var hySni = h?.ServerName?.Trim();
+        var hySni = hysteria2?.ServerName?.Trim();
         return new StealthLeaseParams(
             host,
             vlessUuid,
             hy2Password,
-            r?.Port is > 0 ? r.Port.Value : 443,
+            reality?.Port is > 0 ? reality.Port.Value : 443,
             pubKey,
             shortId,
             sni,
-            h?.Port is > 0 ? h.Port.Value : 8443,
+            hysteria2?.Port is > 0 ? hysteria2.Port.Value : 8443,
             hySni is { Length: > 0 } ? hySni : host);
     }
 }

@@ -16,12 +16,6 @@ public sealed record EvvanexLookupResult(string Host, IReadOnlyList<IPAddress> A
     /// <summary>The primary name had no usable address and the answer came from the backup name
     /// (app-wide backup is now active).</summary>
     public bool UsedBackup { get; init; }
-
-    public void Deconstruct(out string Host, out IReadOnlyList<IPAddress> Addresses)
-    {
-        Host = this.Host;
-        Addresses = this.Addresses;
-    }
 }
 
 /// <summary>

@@ -70,8 +70,8 @@ public static class WireGuardSingBoxConfigBuilder
             ["tag"]            = "tun-in",
             ["interface_name"] = "evvanex-sb0",
             ["address"]        = tunIpv6
-                ? (JsonNode)new JsonArray("172.19.0.1/30",
-                                          "fdfe:dcba:9876::1/126")
+                ? new JsonArray("172.19.0.1/30",
+                                "fdfe:dcba:9876::1/126")
                 : new JsonArray("172.19.0.1/30"),
             ["mtu"]            = tunMtu,
             ["auto_route"]     = true,

@@ -137,19 +137,19 @@ public static class WgQuickResolveEndpointHostnames
         port = "";
         if (val.StartsWith('['))
         {
-            var b = val.IndexOf(']', StringComparison.Ordinal);
-            if (b <= 1)
+            var closeBracket = val.IndexOf(']', StringComparison.Ordinal);
+            if (closeBracket <= 1)
             {
                 return false;
             }
 
-            host = val[1..b];
-            if (b + 1 >= val.Length || val[b + 1] != ':')
+            host = val[1..closeBracket];
+            if (closeBracket + 1 >= val.Length || val[closeBracket + 1] != ':')
             {
                 return false;
             }
 
-            port = val[(b + 2)..].Trim();
+            port = val[(closeBracket + 2)..].Trim();
             return host.Length > 0;
         }
 
