@@ -23,7 +23,7 @@ public sealed class IpcLineChannel : IAsyncDisposable
     public async Task WriteAsync(IpcEnvelope envelope, CancellationToken cancellationToken = default)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(envelope, IpcProtocol.Json);
-        if (bytes.Length >= 1024 * 1024)
+        if (bytes.Length >= IpcProtocol.MaxLineBytes)
         {
             throw new InvalidOperationException($"IPC message too large ({bytes.Length} bytes).");
         }
@@ -84,7 +84,7 @@ public sealed class IpcLineChannel : IAsyncDisposable
 
             var newline = Array.IndexOf(_readBuffer, (byte)'\n', _readOffset, _readCount - _readOffset);
             var chunk = (newline >= 0 ? newline : _readCount) - _readOffset;
-            if (_pending.Length + chunk > 1024 * 1024)
+            if (_pending.Length + chunk > IpcProtocol.MaxLineBytes)
             {
                 throw new InvalidDataException("IPC message exceeds the size limit.");
             }

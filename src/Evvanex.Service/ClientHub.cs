@@ -105,7 +105,7 @@ public sealed class ClientHub : IDisposable
             {
                 if (status.Up)
                     this._upHandles[slot] = status.Handle;
-                else if (this._upHandles.Remove(slot, out var wasUp) && wasUp == status.Handle)
+                else if (this._upHandles.Remove(slot, out var lastUpHandle) && lastUpHandle == status.Handle)
                     lost.Add((slot, protocol));
             }
         }

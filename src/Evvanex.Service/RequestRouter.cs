@@ -39,13 +39,13 @@ public sealed class RequestRouter
         if (method == "hello")
         {
             var hello = IpcServerSession.Require<HelloParams>(p);
-            if (hello.ProtocolVersion != 1)
+            if (hello.ProtocolVersion != IpcProtocol.Version)
                 throw new IpcRemoteException("protocol_mismatch",
                     $"The EvvaNex VPN service speaks protocol 1, the app {hello.ProtocolVersion}.");
             session.Greeted = true;
             Serilog.Log.Information("IPC: hello from app {Version} (PID {Pid})", hello.ClientVersion, session.ClientProcessId);
             this._keeper.OnClientAttached();
-            return new HelloResult(1, "2.1", TunnelController.Ikev2Available, TunnelController.StealthAvailable);
+            return new HelloResult(IpcProtocol.Version, "2.1", TunnelController.Ikev2Available, TunnelController.StealthAvailable);
         }
 
         if (!session.Greeted)
@@ -129,8 +129,7 @@ public sealed class RequestRouter
                 var download = p is { ValueKind: System.Text.Json.JsonValueKind.Object }
                     ? IpcServerSession.Require<UpdateCheckParams>(p).Download
                     : true;
-                var state = await this._updates.CheckNowAsync(ct, download || UpdateService.AutoUpdateEnabled).ConfigureAwait(false);
-                return state;
+                return await this._updates.CheckNowAsync(ct, download || UpdateService.AutoUpdateEnabled).ConfigureAwait(false);
             }
 
             case "update.setAuto":

@@ -284,7 +284,7 @@ public sealed class TunnelController : IDisposable
     }
 
     /// The single sing-box slot, shared by Stealth and WireGuard-via-sing-box. Entering it retires
-    /// whatever was in it — the absorbed N+2 build is one process at a time by construction, not by
+    /// whatever was in it — it is one process at a time by construction, not by
     /// a promise the UI can forget to keep.
     ///
     /// Under <paramref name="ct"/> like the other two pillars: the await
@@ -530,7 +530,7 @@ public sealed class TunnelController : IDisposable
         List<IDisposable?> dnsGuards;
         lock (_gate)
         {
-            dnsGuards = _dnsScopes.Values.Select(v => v.Item1).ToList();
+            dnsGuards = _dnsScopes.Values.Select(v => v.Scope).ToList();
             _dnsScopes.Clear();
         }
         foreach (var guard in dnsGuards) guard?.Dispose();
