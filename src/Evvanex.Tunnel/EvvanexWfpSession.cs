@@ -232,8 +232,8 @@ internal sealed class EvvanexWfpSession : IDisposable
         if (spec.TunnelLuidValue != 0)
         {
             InitTunnelLuidConditionValue(spec.TunnelLuidValue);
-            const ulong wPermitWireGuard = 0xB00;
-            AddPermitTunnelInterface(eng, wPermitWireGuard);
+            const ulong wPermitTunnelInterface = 0xB00;
+            AddPermitTunnelInterface(eng, wPermitTunnelInterface);
         }
 
         const ulong wPermitLocal = 0xC00;
@@ -437,12 +437,12 @@ internal sealed class EvvanexWfpSession : IDisposable
         nint mem = Marshal.AllocCoTaskMem(structSize);
         Marshal.StructureToPtr(fwp, mem, false);
         _allocFwpRanges.Add(mem);
-        var sfCleanup = new SafeCoTaskMemStruct<FWP_RANGE0>(mem, false, structSize);
+        var rangeMem = new SafeCoTaskMemStruct<FWP_RANGE0>(mem, false, structSize);
         return new FWPM_FILTER_CONDITION0
         {
             fieldKey = FWPM_CONDITION_IP_REMOTE_ADDRESS,
             matchType = FWP_MATCH_TYPE.FWP_MATCH_RANGE,
-            conditionValue = new FWP_CONDITION_VALUE0 { type = FWP_DATA_TYPE.FWP_RANGE_TYPE, rangeValue = sfCleanup },
+            conditionValue = new FWP_CONDITION_VALUE0 { type = FWP_DATA_TYPE.FWP_RANGE_TYPE, rangeValue = rangeMem },
         };
     }
 

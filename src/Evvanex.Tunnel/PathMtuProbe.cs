@@ -117,8 +117,8 @@ namespace Evvanex.Tunnel
         {
             int realisticMax = preferredMtu + WireGuardIpv4Overhead;
 
-            int target = 1340;
-            if (realisticMax <= target)
+            int minTotal = 1340;
+            if (realisticMax <= minTotal)
                 return preferredMtu;
 
             var cacheKey = (WindowsNetworkFingerprint.Collect(), serverIp.ToString());
@@ -130,7 +130,7 @@ namespace Evvanex.Tunnel
                 // nothing else can leak during a probe.
                 using (ParkedKillSwitchIcmpPermit.Enter(serverIp, log))
                 {
-                    path = await ProbeIpv4Async(serverIp, target, realisticMax, log, cancellationToken)
+                    path = await ProbeIpv4Async(serverIp, minTotal, realisticMax, log, cancellationToken)
                         .ConfigureAwait(false);
                 }
             }
@@ -163,14 +163,14 @@ namespace Evvanex.Tunnel
                 }
             }
 
-            int safeTotal = path is int total
+            int tunnelMtu = path is int total
                 ? Math.Clamp(total - WireGuardIpv4Overhead, SafeFallbackWireGuardMtu, preferredMtu)
                 : SafeFallbackWireGuardMtu;
 
-            log?.Invoke($"[MTU] WireGuard endpoint MTU = {safeTotal} (preferred {preferredMtu}, " +
+            log?.Invoke($"[MTU] WireGuard endpoint MTU = {tunnelMtu} (preferred {preferredMtu}, " +
                         $"path {path?.ToString() ?? "unknown"}" +
                         (path.HasValue && source != "probe" ? ", " + source : "") + ").");
-            return safeTotal;
+            return tunnelMtu;
         }
     }
 }

@@ -128,7 +128,7 @@ namespace Evvanex.Tunnel
             size = 0;
             uint error = RasGetEntryProperties(phonebookPath, entryName, IntPtr.Zero, ref size,
                 IntPtr.Zero, IntPtr.Zero);
-            if (error != ErrorBufferTooSmall || size < 6724)
+            if (error != ErrorBufferTooSmall || size < RasEntrySize)
             {
                 failure = $"RasGetEntryProperties size query returned {error} ({size} bytes)";
                 return false;

@@ -294,7 +294,7 @@ public sealed class WireGuardNtTunnel : IDisposable
     /// Polls the peer's <c>LastHandshake</c> until it's set (<c>Year &gt;= 2000</c>) or the handshake timeout
     /// elapses; logs the outcome.
     /// </summary>
-    private async Task WaitForInitialHandshakeOrThrowAsync(CancellationToken cancellationToken)
+    private async Task WaitForInitialHandshakeAsync(CancellationToken cancellationToken)
     {
         var startedUtc = DateTime.UtcNow;
         DateTime deadlineUtc = startedUtc.AddMilliseconds(WgHandshakeTimeoutMs);
@@ -433,7 +433,7 @@ public sealed class WireGuardNtTunnel : IDisposable
                 FlushWindowsDnsCache();
             }
 
-            await WaitForInitialHandshakeOrThrowAsync(cancellationToken).ConfigureAwait(false);
+            await WaitForInitialHandshakeAsync(cancellationToken).ConfigureAwait(false);
 
             var chromium = new WindowsChromiumSecureDnsPolicy();
             try { chromium.Apply(WgDiag); }
