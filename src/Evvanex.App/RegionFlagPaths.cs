@@ -289,7 +289,7 @@ internal static class RegionFlagPaths
             return null;
         }
 
-        foreach (var root in EnumerateRootsInner())
+        foreach (var root in EnumerateRoots())
         {
             var candidate = Path.Combine(Path.Combine(root, "flags"), code + "-sm.png");
             if (File.Exists(candidate))
@@ -316,10 +316,10 @@ internal static class RegionFlagPaths
 
         Log.Information(
             "[flags] Country code '{Code}' matched for '{Label}' but '{File}' not found in {Roots}",
-            code, label, code + "-sm.png", string.Join(" | ", EnumerateRootsInner()));
+            code, label, code + "-sm.png", string.Join(" | ", EnumerateRoots()));
     }
 
-    private static IEnumerable<string> EnumerateRootsInner()
+    private static IEnumerable<string> EnumerateRoots()
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var raw in GetRawRoots())

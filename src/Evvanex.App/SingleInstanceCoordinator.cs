@@ -77,10 +77,10 @@ internal static class SingleInstanceCoordinator
 
     private static bool HasReplaceInstanceArg(string[] args)
     {
-        foreach (var a in args)
+        foreach (var arg in args)
         {
-            if (string.Equals(a, "--replace-instance", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(a, "/replace-instance", StringComparison.OrdinalIgnoreCase)) return true;
+            if (string.Equals(arg, "--replace-instance", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(arg, "/replace-instance", StringComparison.OrdinalIgnoreCase)) return true;
         }
 
         return false;
